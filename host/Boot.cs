@@ -35,11 +35,17 @@ namespace Talretro.Host
             World = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             LocalPlayer = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = LocalPlayer;
-            SetUpPlugins();
+            SetUp001(); SetUp002(); SetUp003(); SetUp004(); SetUp005(); SetUp006(); SetUp007();
         }
 
-        // Each plug-in folder's part of the game's set-up (prefabs and objects its jobs look up).
-        static partial void SetUpPlugins();
+        // Each plug-in folder's part of the game's set-up (prefabs and objects its jobs look up), in host/Setup.NNN.cs.
+        static partial void SetUp001();
+        static partial void SetUp002();
+        static partial void SetUp003();
+        static partial void SetUp004();
+        static partial void SetUp005();
+        static partial void SetUp006();
+        static partial void SetUp007();
 
         /// <summary>The Jotunn library and the plug-in assemblies beside the host, as BepInEx's plugins folder holds them.</summary>
         public static IEnumerable<Assembly> PluginAssemblies()
