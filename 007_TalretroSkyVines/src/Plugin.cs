@@ -50,9 +50,9 @@ public class Plugin : BaseUnityPlugin
         {
             Log.LogWarning($"Ray view failed, switching it off: {e.Message}");
             // Switching the setting off stops the per-frame retry, so the warning is logged once
-            // rather than every frame.
+            // rather than every frame. The one more tick still runs and hides the lines.
             Cfg.ShowRays.Value = false;
-            _drawing = false;
+            _drawing = true;
         }
     }
 
