@@ -29,11 +29,12 @@ namespace Talretro.FlowerVases
                 return give;
             }
 
-            int total = 0;
+            int total = 0, asking = 0;
             for (int i = 0; i < n; i++)
             {
                 // A negative ask counts as zero, here and wherever it is given in full.
                 total += Math.Max(0, desired[i]);
+                if (desired[i] > 0) asking++;
             }
 
             // Everything fits, so each kind gets exactly what it asked for and the cap is not
@@ -48,12 +49,12 @@ namespace Talretro.FlowerVases
                 return give;
             }
 
-            // More kinds than sockets: the most common are shown, one
+            // More asking kinds than sockets: the most common are shown, one
             // each (ties go to the first one put in), and the pot is
             // left with fewer.
-            if (cap < n)
+            if (cap < asking)
             {
-                // Only kinds that asked for something compete. Since cap < n here, at most cap
+                // Only kinds that asked for something compete. Since cap < asking here, at most cap
                 // kinds get a stem.
                 var idx = new List<int>();
                 for (int i = 0; i < n; i++)
@@ -87,7 +88,7 @@ namespace Talretro.FlowerVases
             int used = 0;
             if (oneEach)
             {
-                // This branch is reached only with cap >= n, so one stem each never passes the
+                // This branch is reached only with cap >= asking, so one stem each never passes the
                 // cap.
                 for (int i = 0; i < n; i++)
                 {

@@ -31,6 +31,8 @@ namespace Talretro.FlowerVases
 
         // recoloured copies of the source textures per wanted hue (shared by all templates)
         private static readonly Dictionary<string, Texture2D> _recolored = new Dictionary<string, Texture2D>();
+        // the source texture of each recoloured copy, by the copy's instance id
+        private static readonly Dictionary<int, Texture> _sourceOf = new Dictionary<int, Texture>();
 
         // Read-back texels of a texture.
         private sealed class Pix
@@ -628,6 +630,7 @@ namespace Talretro.FlowerVases
             hit.anisoLevel = tex.anisoLevel;
             hit.name = tex.name + "_hue" + hueDeg.ToString("0");
             _recolored[key] = hit;
+            _sourceOf[hit.GetInstanceID()] = tex;
             if (Cfg.LogModels.Value) { Plugin.Log.LogInfo("Recolor '" + used + "': " + (emissive ? "emission " : "") + "texture '" + tex.name + "' " + src.W + "x" + src.H + ", " + n + " texels set to hue " + hueDeg.ToString("0")); }
             return hit;
         }
@@ -783,9 +786,12 @@ namespace Talretro.FlowerVases
                     foreach (int[] tr in grp)
                     {
                         Material m = mats.Length != 0 ? mats[Mathf.Min(tr[0], mats.Length - 1)] : null;
-                        // The texture judged is the material's current main texture, which after
-                        // Recolor is the recoloured copy.
-                        if (IsBloom(PixelsOf(m != null ? m.mainTexture : null), (uvs[tr[1]] + uvs[tr[2]] + uvs[tr[3]]) / 3f)) { bloom = true; break; }
+                        // Blooms are judged on the original texture, as Bloom does: after Recolor
+                        // the main texture is the recoloured copy, whose blooms may be green.
+                        Texture tx = m != null ? m.mainTexture : null;
+                        Texture orig;
+                        if (tx != null && _sourceOf.TryGetValue(tx.GetInstanceID(), out orig)) { tx = orig; }
+                        if (IsBloom(PixelsOf(tx), (uvs[tr[1]] + uvs[tr[2]] + uvs[tr[3]]) / 3f)) { bloom = true; break; }
                     }
                 }
                 sizes.Append(grp.Count).Append(bloom ? "*" : "").Append(' ');

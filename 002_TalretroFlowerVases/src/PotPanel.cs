@@ -252,8 +252,8 @@ namespace Talretro.FlowerVases
                 {
                     PotSettings.SetPreset(_cont, idx == 0 ? "" : lookLabels[idx]);
                 }));
-                // with pattern there is three boxes to be centered:
-                float groupStart = gridCenter - (totalBouquets > 1 && interleaved ? gap + 1.5f * nameW : nameW + gap / 2);
+                // one, two or three boxes (look, mix, pattern) are centred over the grid:
+                float groupStart = gridCenter - (totalBouquets <= 1 ? nameW / 2 : interleaved ? gap + 1.5f * nameW : nameW + gap / 2);
 
                 // the same size as the item rows
                 Place(_look, new Vector2(groupStart, px), nameW, rowH);

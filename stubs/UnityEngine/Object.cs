@@ -111,6 +111,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
+            if (typeof(Transform).IsAssignableFrom(type)) return UseTransform(type);
             var c = (Component)Activator.CreateInstance(type, true);
             c._gameObject = this;
             _components.Add(c);
