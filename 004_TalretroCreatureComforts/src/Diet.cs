@@ -129,6 +129,9 @@ namespace Talretro.CreatureComforts
     [HarmonyPatch(typeof(BaseAI), "Follow")]
     internal static class Follow_Patch
     {
+        // followers that fell behind FollowDistance and walk in until ApproachTo
+        private static readonly HashSet<int> _catchingUp = new HashSet<int>();
+
         [HarmonyPrefix]
         private static bool Prefix(BaseAI __instance, GameObject go, float dt)
         {
@@ -139,8 +142,12 @@ namespace Talretro.CreatureComforts
                 // The settle distance never exceeds the follow distance.
                 float near = Math.Min(Plugin.FollowSettle.Value, far);
                 float d = Vector3.Distance(go.transform.position, __instance.transform.position);
-                // Inside the follow distance the follower stands still.
-                if (d < far) { Core.StopMoving.Invoke(__instance); return false; }
+                int id = __instance.GetInstanceID();
+                if (d >= far) _catchingUp.Add(id);
+                else if (d <= near) _catchingUp.Remove(id);
+                // Inside the follow distance the follower stands still, unless it is still
+                // catching up to the settle distance.
+                if (!_catchingUp.Contains(id)) { Core.StopMoving.Invoke(__instance); return false; }
                 // With far 6, settle 3 and run 15, it walks in to 3 from 10 away and runs from 20
                 // away.
                 Core.MoveTo.Invoke(__instance, dt, go.transform.position, near, d > Plugin.FollowRunDistance.Value);

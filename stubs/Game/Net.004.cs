@@ -1,0 +1,84 @@
+// Stand-in for the game's own assembly: the network clock, networked objects and their data, the prefab scene and the item database.
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public partial class ZNet : MonoBehaviour
+{
+    public static ZNet instance;
+    private static readonly DateTime s_worldStart = new DateTime(2000, 1, 1);
+
+    private void Awake() => instance = this;
+    /// <summary>The network time: the world's start plus the seconds played.</summary>
+    public DateTime GetTime() => s_worldStart.AddSeconds(Time.timeAsDouble);
+}
+
+/// <summary>The shared data of one networked object, by key hash.</summary>
+public partial class ZDO
+{
+    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+
+    public long GetLong(int hash, long defaultValue = 0L) => m_values.TryGetValue(hash, out var v) && v is long l ? l : defaultValue;
+    public float GetFloat(int hash, float defaultValue = 0f) => m_values.TryGetValue(hash, out var v) && v is float f ? f : defaultValue;
+    public void Set(int hash, long value) => m_values[hash] = value;
+    public void Set(int hash, float value) => m_values[hash] = value;
+    public void Set(int hash, string value) => m_values[hash] = value;
+}
+
+public static partial class ZDOVars
+{
+    public static readonly int s_pregnant = "pregnant".GetStableHashCode();
+    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
+    public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
+}
+
+public partial class ZNetView : MonoBehaviour
+{
+    private ZDO m_zdo;
+
+    private void Awake() => m_zdo = new ZDO();
+    private void OnDestroy() => m_zdo = null;
+    public bool IsValid() => m_zdo != null;
+    /// <summary>The host owns every object it spawns (one peer, no server).</summary>
+    public bool IsOwner() => IsValid();
+    public ZDO GetZDO() => m_zdo;
+}
+
+public partial class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+    public List<GameObject> m_prefabs = new List<GameObject>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() => instance = this;
+    public GameObject GetPrefab(string name) => m_prefabs.Find(p => p != null && p.name == name);
+}
+
+public partial class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+
+    private void Awake() => instance = this;
+}
+
+public static partial class Utils
+{
+    /// <summary>The name of the prefab an object was spawned from: its name without "(Clone)".</summary>
+    public static string GetPrefabName(GameObject gameObject)
+    {
+        string n = gameObject.name;
+        int i = n.IndexOf("(Clone)", StringComparison.Ordinal);
+        return i < 0 ? n : n.Substring(0, i);
+    }
+}
+
+/// <summary>Animations shared over the network; triggers go to the object's animator.</summary>
+public partial class ZSyncAnimation : MonoBehaviour
+{
+    private Animator m_animator;
+
+    private void Awake() => m_animator = GetComponentInChildren<Animator>();
+    public void SetTrigger(string name) { if (m_animator != null) m_animator.SetTrigger(name); }
+}
