@@ -53,6 +53,7 @@ namespace Talretro.Host
             boar.GetComponent<MonsterAI>().m_consumeItems.Add(mushroom.GetComponent<ItemDrop>());
             var piggy = Animal("Boar_piggy", typeof(MonsterAI), typeof(Growup));
             piggy.GetComponent<Growup>().m_grownPrefab = boar;
+            piggy.GetComponent<Growup>().m_growTime = 3000f;
             Breeds(boar, piggy, 300f, 9);
             var hen = Animal("Hen", typeof(MonsterAI), typeof(Tameable), typeof(Procreation));
             var chick = Animal("Chicken", typeof(MonsterAI), typeof(Growup));

@@ -31,6 +31,7 @@ public partial class ItemDrop : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AutoStackItems()
     {
+        if (m_itemData.m_stack <= 0) return; // already merged into another drop
         foreach (var o in s_instances.ToList())
         {
             int room = m_itemData.m_shared.m_maxStackSize - m_itemData.m_stack;
