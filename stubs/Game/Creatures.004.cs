@@ -52,7 +52,6 @@ public partial class BaseAI : MonoBehaviour
 {
     public float m_randomMoveRange = 5f;
     protected Character m_character;
-    protected ZNetView m_nview;
     protected ZSyncAnimation m_animator;
     protected bool m_alerted;
     private float m_jumpInterval;
@@ -63,7 +62,6 @@ public partial class BaseAI : MonoBehaviour
     protected virtual void Awake()
     {
         m_character = GetComponent<Character>();
-        m_nview = GetComponent<ZNetView>();
         m_animator = GetComponent<ZSyncAnimation>();
         m_spawnPoint = transform.position;
     }
