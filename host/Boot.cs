@@ -17,6 +17,9 @@ namespace Talretro.Host
     {
         public static Player LocalPlayer { get; private set; }
         public static ZoneSystem World { get; private set; }
+        /// <summary>The prefab scene and the item database; they wake once the plug-ins are loaded, as the game opens its world.</summary>
+        public static ZNetScene Scene { get; private set; }
+        public static ObjectDB Items { get; private set; }
         public static bool Started { get; private set; }
 
         /// <summary>Boots once per process, with the BepInEx folder under <paramref name="gameRoot"/>.</summary>
@@ -27,16 +30,22 @@ namespace Talretro.Host
             Paths.SetGameRoot(gameRoot);
             SetUpGame();
             Chainloader.Load(PluginAssemblies());
+            Items.gameObject.SetActive(true);
+            Scene.gameObject.SetActive(true);
             Engine.Frame();
         }
 
         private static void SetUpGame()
         {
             World = new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
+            Items = Asleep("_ObjectDB").AddComponent<ObjectDB>();
+            Scene = Asleep("_ZNetScene").AddComponent<ZNetScene>();
             LocalPlayer = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = LocalPlayer;
             SetUp001(); SetUp002(); SetUp003(); SetUp004(); SetUp005(); SetUp006(); SetUp007();
         }
+
+        private static GameObject Asleep(string name) { var g = new GameObject(name); g.SetActive(false); return g; }
 
         // Each plug-in folder's part of the game's set-up (prefabs and objects its jobs look up), in host/Setup.NNN.cs.
         static partial void SetUp001();

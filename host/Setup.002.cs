@@ -14,8 +14,8 @@ namespace Talretro.Host
         {
             // The host is a game client with a local player, not a dedicated server.
             Application.isBatchMode = false;
-            var scene = new GameObject("_ZNetScene").AddComponent<ZNetScene>();
-            var db = new GameObject("_ObjectDB").AddComponent<ObjectDB>();
+            var scene = Scene;
+            var db = Items;
             var clutter = new GameObject("_ClutterSystem").AddComponent<ClutterSystem>();
             // Prefabs are assets: they sit under an inactive holder, so none of them wakes.
             var assets = new GameObject("_prefabs").transform;

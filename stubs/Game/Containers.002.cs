@@ -1,34 +1,11 @@
-// Stand-in for the game's own assembly: containers and their inventories, the inventory window, networked objects with their ZDO, and the prefab registries (scene prefabs, items, ground cover).
+// Stand-in for the game's own assembly: containers, the inventory window and its grid, and the ground-cover registry.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
 
-public partial struct Vector2i
-{
-    public int x, y;
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
-}
-
-public partial class ItemDrop : MonoBehaviour
-{
-    public ItemData m_itemData = new ItemData();
-
-    public partial class ItemData
-    {
-        public partial class SharedData { public string m_name = ""; }
-        public SharedData m_shared = new SharedData();
-        public GameObject m_dropPrefab;
-        public int m_stack = 1;
-        public Vector2i m_gridPos;
-    }
-}
-
 public partial class Inventory
 {
-    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly int m_width, m_height;
-    public Inventory(int w, int h) { m_width = w; m_height = h; }
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -43,51 +20,10 @@ public partial class Container : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
     {
-        m_inventory = new Inventory(m_width, m_height);
+        m_inventory = new Inventory(name, null, m_width, m_height);
     }
 
     public Inventory GetInventory() => m_inventory;
-}
-
-/// <summary>A networked object's shared data: string values by key, and the peer that owns it.</summary>
-public partial class ZDO
-{
-    private readonly Dictionary<string, string> m_strings = new Dictionary<string, string>();
-    public long m_owner;
-    public string GetString(string name, string defaultValue = "") => m_strings.TryGetValue(name, out var v) ? v : defaultValue;
-    public void Set(string name, string value) => m_strings[name] = value;
-}
-
-public partial class ZNetView : MonoBehaviour
-{
-    // This peer's id.
-    public static long m_sessionID = 1;
-    private ZDO m_zdo;
-
-    private void Awake() => m_zdo = new ZDO { m_owner = m_sessionID };
-    public bool IsValid() => m_zdo != null;
-    public ZDO GetZDO() => m_zdo;
-    public bool IsOwner() => m_zdo != null && m_zdo.m_owner == m_sessionID;
-    public void ClaimOwnership() { if (m_zdo != null) m_zdo.m_owner = m_sessionID; }
-}
-
-public partial class ZNetScene : MonoBehaviour
-{
-    public static ZNetScene instance;
-    public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
-
-    private void Awake() => instance = this;
-    public GameObject GetPrefab(string name) => m_prefabs.Find(p => p != null && p.name == name) ?? m_nonNetViewPrefabs.Find(p => p != null && p.name == name);
-}
-
-public partial class ObjectDB : MonoBehaviour
-{
-    public static ObjectDB instance;
-    public List<GameObject> m_items = new List<GameObject>();
-
-    private void Awake() => instance = this;
-    public GameObject GetItemPrefab(string name) => m_items.Find(p => p != null && p.name == name);
 }
 
 public partial class Heightmap : MonoBehaviour
