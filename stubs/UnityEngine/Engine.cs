@@ -221,6 +221,7 @@ namespace UnityEngine
         private static GameObject CopyTree(GameObject src, Dictionary<Object, Object> map)
         {
             var g = new GameObject(src.name, false);
+            if (src.transform is RectTransform rt) g.UseTransform(rt.CopyRect());
             g.layer = src.layer; g.tag = src.tag;
             if (!src.activeSelf) g.SetActive(false);
             map[src] = g; map[src.transform] = g.transform;

@@ -80,7 +80,12 @@ namespace UnityEngine
         public GameObject(string name) : this(name, true) { }
         public GameObject(string name, params Type[] components) : this(name, true)
         {
-            foreach (var t in components) AddComponent(t);
+            foreach (var t in components)
+            {
+                // A Transform type (RectTransform) takes the place of the plain transform, as in the engine.
+                if (typeof(Transform).IsAssignableFrom(t)) UseTransform((Transform)Activator.CreateInstance(t, true));
+                else AddComponent(t);
+            }
         }
         internal GameObject(string name, bool register)
         {

@@ -1,0 +1,308 @@
+// Stand-in for the game's own assembly: items and their stats, attacks, recipes, crafting stations, the object database, inventories and worn equipment.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Text;
+using UnityEngine;
+
+public partial class ItemDrop : MonoBehaviour
+{
+    public ItemData m_itemData = new ItemData();
+
+    public partial class ItemData
+    {
+        public enum ItemType { None, OneHandedWeapon, Shield, Helmet, Chest, Legs, TwoHandedWeapon, TwoHandedWeaponLeft }
+
+        public partial class SharedData
+        {
+            public string m_name = "";
+            public ItemType m_itemType;
+            public int m_maxQuality = 1;
+            public Sprite[] m_icons = new Sprite[0];
+            public HitData.DamageTypes m_damages, m_damagesPerLevel;
+            public float m_armor, m_armorPerLevel;
+            public float m_blockPower, m_blockPowerPerLevel;
+            public float m_movementModifier, m_eitrRegenModifier;
+            public string m_setName = "";
+            public int m_setSize;
+            public StatusEffect m_setStatusEffect, m_fullAdrenalineSE;
+            public Skills.SkillType m_skillType;
+            public Attack m_attack = new Attack();
+        }
+
+        public SharedData m_shared = new SharedData();
+        public int m_quality = 1;
+        public int m_stack = 1;
+        public bool m_equipped;
+        public GameObject m_dropPrefab;
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+
+        /// <summary>A new item of the same kind (the shared data stays shared), with its own custom data.</summary>
+        public ItemData Clone()
+        {
+            var c = (ItemData)MemberwiseClone();
+            c.m_customData = new Dictionary<string, string>(m_customData);
+            return c;
+        }
+
+        /// <summary>The base damage plus the per-level damage for every level above 1.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
+        {
+            var d = m_shared.m_damages;
+            d.Add(m_shared.m_damagesPerLevel, Math.Max(0, quality - 1));
+            return d;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Math.Max(0, quality - 1) * m_shared.m_armorPerLevel;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetDrawStaminaDrain() => m_shared.m_attack.m_drawStaminaDrain;
+
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
+
+        /// <summary>The item's text for the given level: name, then each stat it has.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride, bool showStats)
+        {
+            var ci = CultureInfo.InvariantCulture;
+            var s = item.m_shared;
+            var sb = new StringBuilder(s.m_name);
+            float dmg = item.GetDamage(qualityLevel, worldLevel).GetTotalDamage();
+            if (dmg > 0f) sb.Append("\nDamage: ").Append(dmg.ToString(ci));
+            float armor = item.GetArmor(qualityLevel, worldLevel);
+            if (armor > 0f) sb.Append("\nArmor: ").Append(armor.ToString(ci));
+            float block = item.GetBaseBlockPower(qualityLevel);
+            if (block > 0f) sb.Append("\nBlock: ").Append(block.ToString(ci));
+            if (s.m_attack.m_attackStamina > 0f) sb.Append("\nAttack stamina: ").Append(s.m_attack.m_attackStamina.ToString(ci));
+            if (s.m_attack.m_attackEitr > 0f) sb.Append("\nAttack eitr: ").Append(s.m_attack.m_attackEitr.ToString(ci));
+            if (s.m_attack.m_drawStaminaDrain > 0f) sb.Append("\nDraw stamina: ").Append(s.m_attack.m_drawStaminaDrain.ToString(ci));
+            if (s.m_movementModifier != 0f) sb.Append("\nMovement: ").Append((s.m_movementModifier * 100f).ToString(ci)).Append('%');
+            return sb.ToString();
+        }
+    }
+}
+
+public partial class HitData
+{
+    public partial struct DamageTypes
+    {
+        public void Modify(float multiplier)
+        {
+            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier;
+            m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
+        }
+
+        public void Add(DamageTypes o, float times = 1f)
+        {
+            m_damage += o.m_damage * times; m_blunt += o.m_blunt * times; m_slash += o.m_slash * times; m_pierce += o.m_pierce * times;
+            m_chop += o.m_chop * times; m_pickaxe += o.m_pickaxe * times; m_fire += o.m_fire * times; m_frost += o.m_frost * times;
+            m_lightning += o.m_lightning * times; m_poison += o.m_poison * times; m_spirit += o.m_spirit * times;
+        }
+    }
+}
+
+/// <summary>One attack of a weapon: its costs, for the weapon and character that make it.</summary>
+public partial class Attack
+{
+    public float m_attackStamina, m_attackEitr, m_drawStaminaDrain, m_reloadStaminaDrain;
+    private Humanoid m_character;
+    private ItemDrop.ItemData m_weapon;
+
+    public void Start(Humanoid character, ItemDrop.ItemData weapon) { m_character = character; m_weapon = weapon; }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetAttackStamina() => m_attackStamina;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static float GetAttackEitr(Character character, ItemDrop.ItemData weapon) => weapon.m_shared.m_attack.m_attackEitr;
+}
+
+public partial class Piece : MonoBehaviour
+{
+    public partial class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public bool m_upgraderResource;
+    }
+}
+
+public partial class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public CraftingStation m_craftingStation;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
+
+public partial class CraftingStation : MonoBehaviour
+{
+    public string m_name = "";
+    public bool m_upgrader;
+}
+
+/// <summary>The item prefabs, recipes and status effects of the game, found by name or name hash.</summary>
+public partial class ObjectDB : MonoBehaviour
+{
+    public static ObjectDB instance;
+    public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() => instance = this;
+
+    public GameObject GetItemPrefab(string name) => m_items.Find(g => g != null && g.name == name);
+    public GameObject GetItemPrefab(int hash) => m_items.Find(g => g != null && g.name.GetStableHashCode() == hash);
+    public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash);
+}
+
+public partial class Inventory
+{
+    private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
+    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(i => i.m_equipped);
+    public bool AddItem(ItemDrop.ItemData item) { if (!m_inventory.Contains(item)) m_inventory.Add(item); return true; }
+    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
+}
+
+public partial class Character
+{
+    public bool IsDead() => m_health <= 0f;
+}
+
+public partial class Humanoid
+{
+    protected Inventory m_inventory = new Inventory();
+    protected ItemDrop.ItemData m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_hiddenRightItem, m_hiddenLeftItem;
+    private readonly List<StatusEffect> m_equipmentStatusEffects = new List<StatusEffect>();
+
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetRightItem() => m_rightItem;
+    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
+
+    /// <summary>Wears the item (taken into the inventory) in the slot of its type, and shows a hand item.</summary>
+    public void EquipItem(ItemDrop.ItemData item)
+    {
+        m_inventory.AddItem(item);
+        switch (item.m_shared.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.Helmet: Swap(ref m_helmetItem, item); break;
+            case ItemDrop.ItemData.ItemType.Chest: Swap(ref m_chestItem, item); break;
+            case ItemDrop.ItemData.ItemType.Legs: Swap(ref m_legItem, item); break;
+            case ItemDrop.ItemData.ItemType.Shield: case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft: Swap(ref m_leftItem, item); break;
+            default: Swap(ref m_rightItem, item); break;
+        }
+        UpdateEquipment();
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item)
+    {
+        if (item == null) return;
+        item.m_equipped = false;
+        if (m_helmetItem == item) m_helmetItem = null;
+        if (m_chestItem == item) m_chestItem = null;
+        if (m_legItem == item) m_legItem = null;
+        if (m_rightItem == item) m_rightItem = null;
+        if (m_leftItem == item) m_leftItem = null;
+        UpdateEquipment();
+    }
+
+    private static void Swap(ref ItemDrop.ItemData slot, ItemDrop.ItemData item)
+    {
+        if (slot != null) slot.m_equipped = false;
+        slot = item;
+        item.m_equipped = true;
+    }
+
+    private void UpdateEquipment()
+    {
+        UpdateEquipmentStatusEffects();
+        var vis = GetComponent<VisEquipment>();
+        if (vis == null) return;
+        vis.SetRightItem(m_rightItem?.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name : "", m_rightItem?.m_quality ?? 0);
+        vis.SetLeftItem(m_leftItem?.m_dropPrefab != null ? m_leftItem.m_dropPrefab.name : "", m_leftItem?.m_quality ?? 0);
+    }
+
+    /// <summary>A worn item has its set effect when enough worn pieces share its set name.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HaveSetEffect(ItemDrop.ItemData item)
+    {
+        if (item == null || string.IsNullOrEmpty(item.m_shared.m_setName)) return false;
+        int n = 0;
+        foreach (var w in new[] { m_helmetItem, m_chestItem, m_legItem, m_rightItem, m_leftItem })
+            if (w != null && w.m_shared.m_setName == item.m_shared.m_setName) n++;
+        return n >= item.m_shared.m_setSize;
+    }
+
+    /// <summary>Gives the set effects of the worn items that have them, and takes away the others.</summary>
+    protected void UpdateEquipmentStatusEffects()
+    {
+        var want = new List<StatusEffect>();
+        foreach (var w in new[] { m_helmetItem, m_chestItem, m_legItem, m_rightItem, m_leftItem })
+            if (w != null && w.m_shared.m_setStatusEffect != null && HaveSetEffect(w) && !want.Contains(w.m_shared.m_setStatusEffect)) want.Add(w.m_shared.m_setStatusEffect);
+        var sem = GetSEMan();
+        foreach (var se in m_equipmentStatusEffects) if (!want.Contains(se)) sem.RemoveStatusEffect(se.NameHash());
+        foreach (var se in want) if (!m_equipmentStatusEffects.Contains(se)) sem.AddStatusEffect(se);
+        m_equipmentStatusEffects.Clear();
+        m_equipmentStatusEffects.AddRange(want);
+    }
+}
+
+public partial class Player
+{
+    public partial class MinorActionData
+    {
+        public float m_staminaDrain;
+    }
+
+    private readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
+    private CraftingStation m_currentStation;
+    public float m_adrenaline, m_maxAdrenaline;
+
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+    public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
+    public float GetAdrenaline() => m_adrenaline;
+    public float GetMaxAdrenaline() => m_maxAdrenaline;
+
+    /// <summary>Queues the reload of the current weapon, with its stamina drain.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void QueueReloadAction()
+    {
+        var w = GetCurrentWeapon();
+        if (w == null) return;
+        m_actionQueue.Add(new MinorActionData { m_staminaDrain = w.m_shared.m_attack.m_reloadStaminaDrain });
+    }
+
+    /// <summary>The sum of the worn items' movement modifiers.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetEquipmentMovementModifier()
+    {
+        float m = 0f;
+        foreach (var w in new[] { m_helmetItem, m_chestItem, m_legItem, m_rightItem, m_leftItem })
+            if (w != null) m += w.m_shared.m_movementModifier;
+        return m;
+    }
+}
+
+public partial class SEMan
+{
+    public bool RemoveStatusEffect(int nameHash, bool quiet) => RemoveStatusEffect(nameHash);
+}
+
+public partial class StatusEffect
+{
+    public string m_tooltip = "";
+}
+
+public partial class SE_Stats
+{
+    public float m_attackStaminaUseModifier, m_addArmor;
+    public HitData.DamageTypes m_percentigeDamageModifiers;
+}
