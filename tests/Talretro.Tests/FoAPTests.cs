@@ -263,6 +263,138 @@ namespace Talretro.Tests
             Cfg.LogDetails.Value = true;
             Assert.Contains(Booted.Since(mark), l => l.Contains("plan: SwordIron tier 2 weapon, max level 26"));
             Assert.Contains(Booted.Since(mark), l => l.Contains("plan: HelmetTrollLeather tier 2 armor, max level 20, overridden"));
+            AtForge(Item("SwordIron", 5));
+            Input.mousePosition = new Vector3(-5000f, -5000f, 0f);
+            Input.Press(KeyCode.Mouse0); Engine.Frame(); Input.Release(KeyCode.Mouse0);
+            Assert.Contains(Booted.Since(mark), l => l.Contains("Customize mouse down over: nothing"));
+        }
+
+        private static ParticleIntensityScaler Glow(GameObject inst) => inst.GetComponentInChildren<ParticleIntensityScaler>(true);
+        private static GameObject Field(VisEquipment vis, string name) => (GameObject)AccessTools.Field(typeof(VisEquipment), name).GetValue(vis);
+
+        [Fact]
+        public void Shown_items_glow_at_the_clamped_quality()
+        {
+            var vis = P.GetComponent<VisEquipment>();
+            int hash = "SwordIron".GetStableHashCode();
+            var sword = Item("SwordIron", 15, wear: true);
+            Assert.Equal(1f + (12 - 4) * 0.5f, Glow(Field(vis, "m_rightItemInstance")).intensity);
+            Assert.Equal(1f + (20 - 4) * 0.5f, Glow(vis.AttachArmor(hash, 26)).intensity);
+            var stand = new GameObject("stand").AddComponent<ItemStand>();
+            stand.SetVisualItem(hash, 5);
+            Assert.Equal(1.5f, Glow(stand.gameObject).intensity);
+
+            var drop = UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab("SwordIron"));
+            drop.GetComponent<ItemDrop>().m_itemData = sword;
+            drop.SetActive(true);
+            Engine.Frame();
+            Assert.Equal(5f, Glow(drop).intensity);
+            Cfg.GlowClamp.Value = false;
+            stand.SetVisualItem(hash, 15);
+            Engine.Frame();
+            Assert.Equal(6.5f, Glow(stand.gameObject).intensity);
+            UnityEngine.Object.Destroy(drop);
+            UnityEngine.Object.Destroy(stand.gameObject);
+        }
+
+        [Fact]
+        public void Customize_tab_saves_the_glow_picked_for_a_refined_weapon()
+        {
+            var sword = Item("SwordIron", 15, wear: true);
+            AtForge(sword);
+            Assert.True(Booted.Logged("Customize tab built"));
+            var tab = GameObject.Find("FoapTabCustomize").GetComponent<UnityEngine.UI.Button>();
+            Assert.Equal("Customize", tab.GetComponentInChildren<TMPro.TMP_Text>().text);
+            tab.OnPointerClick(null);
+            var panel = GameObject.Find("FoapCustomizePanel");
+            Assert.False(Gui.m_craftButton.interactable);
+            Assert.Contains(panel.GetComponentsInChildren<TMPro.TMP_Text>(), t => t.text == "Progress 50%  (level 15 of 26). Free to change.\n<size=11>Saved: standard glow</size>");
+
+            var fire = panel.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.targetGraphic.color == (Color)GlowRules.PresetColours[0]);
+            fire.OnPointerClick(null);
+            Assert.Equal("ff7a1a|1|0", sword.m_customData["foap_glow"]);
+            panel.GetComponentsInChildren<UnityEngine.UI.Slider>()[0].value = 2f;
+            Assert.Equal("ff7a1a|1.75|0", sword.m_customData["foap_glow"]);
+
+            // Crafting is held back while the window is open; closing the window ends it.
+            Gui.m_craftButton.interactable = true;
+            Gui.OnCraftPressed();
+            Engine.Run(2f, 0.1f);
+            Assert.Equal(15, sword.m_quality);
+            Engine.Run(0.3f, 0.1f);
+            Assert.Equal("ff7a1a|1.75|0", P.GetComponent<ZNetView>().GetZDO().GetString("foap_glowR"));
+            Gui.Hide();
+            Assert.False(panel.activeSelf);
+            Assert.True(tab.interactable);
+        }
+
+        [Fact]
+        public void Customize_window_explains_items_it_cannot_change()
+        {
+            AtForge(Item("SwordIron", 4));
+            GameObject.Find("FoapTabCustomize").GetComponent<UnityEngine.UI.Button>().OnPointerClick(null);
+            var texts = GameObject.Find("FoapCustomizePanel").GetComponentsInChildren<TMPro.TMP_Text>(true);
+            Assert.Contains(texts, t => t.text == "Refine this weapon first. The glow starts at its first refined level.");
+            Assert.False(GlowSettings.TryParse("zz|1|0", out _));
+            GlowSettings.TryParse("010203|1|0", out var custom);
+            Assert.Equal("-|1|0", GlowRules.Validate(custom, 0.5f).Serialize());
+            Assert.Equal("010203|1|0", GlowRules.Validate(custom, 1f).Serialize());
+        }
+
+        [Fact]
+        public void Glow_settings_published_by_the_owner_are_applied_on_every_client()
+        {
+            var sword = Item("SwordIron", 15, wear: true);
+            sword.m_customData["foap_glow"] = "ff7a1a|1|0";
+            Engine.Run(0.4f, 0.1f);
+            var zdo = P.GetComponent<ZNetView>().GetZDO();
+            Assert.Equal(("ff7a1a|1|0", "", "", ""), (zdo.GetString("foap_glowR"), zdo.GetString("foap_glowL"), zdo.GetString("foap_glowRB"), zdo.GetString("foap_glowLB")));
+
+            // Another player's equipment, owned elsewhere, shows what its object data holds.
+            var remote = new GameObject("remote");
+            var view = remote.AddComponent<ZNetView>();
+            view.m_zdo.m_owner = 2;
+            view.m_zdo.Set("foap_glowR", "5cc8ff|1|0");
+            var vis = remote.AddComponent<VisEquipment>();
+            vis.m_isPlayer = true;
+            Engine.Frame();
+            vis.SetRightItem("SwordIron", 15);
+            Engine.Run(0.4f, 0.1f);
+            Assert.Equal((Color)GlowRules.PresetColours[1], Field(vis, "m_rightItemInstance").GetComponentInChildren<Light>().color);
+            Assert.Equal("5cc8ff|1|0", view.m_zdo.GetString("foap_glowR"));
+            UnityEngine.Object.Destroy(remote);
+        }
+
+        [Fact]
+        public void Glow_look_changes_an_item_and_standard_settings_restore_it()
+        {
+            var inst = UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab("SwordIron").transform.Find("attach").gameObject);
+            inst.SetActive(true);
+            var sc = Glow(inst);
+            sc.intensity = 2f;
+            var ps = inst.GetComponentInChildren<ParticleSystem>();
+            var light = inst.GetComponentInChildren<Light>();
+            GlowSettings.TryParse("ff7a1a|1.5|0|2", out var s);
+            Assert.True(GlowApply.Apply(inst, "SwordIron".GetStableHashCode(), 15, s, null));
+            Assert.Equal(3f, sc.intensity);
+            Assert.Equal(new Color(1f, 122 / 255f, 26 / 255f, 0.5f), ps.main.startColor.color);
+            Assert.Equal(new Color(1f, 122 / 255f, 26 / 255f, 1f), light.color);
+            Assert.Equal((Vector3.one * 2f, 4f, ParticleSystemScalingMode.Hierarchy), (ps.transform.localScale, light.range, ps.main.scalingMode));
+
+            GlowApply.Apply(inst, "SwordIron".GetStableHashCode(), 15, GlowSettings.Standard, null);
+            Assert.Equal((2f, new Color(1f, 1f, 1f, 0.5f), Color.white), (sc.intensity, ps.main.startColor.color, light.color));
+            Assert.Equal((Vector3.one, 2f, ParticleSystemScalingMode.Local), (ps.transform.localScale, light.range, ps.main.scalingMode));
+            Assert.False(GlowApply.Apply(new GameObject("bare"), "SwordIron".GetStableHashCode(), 15, s, null));
+            UnityEngine.Object.Destroy(inst);
+
+            // A new object database forgets which prefabs glow; the next use scans again.
+            int mark = Booted.Mark();
+            var db = ObjectDB.instance;
+            var fresh = new GameObject("ObjectDB2").AddComponent<ObjectDB>();
+            ObjectDB.instance = db;
+            UnityEngine.Object.Destroy(fresh.gameObject);
+            Assert.True(GlowStore.PrefabGlows("SwordIron"));
+            Assert.Contains(Booted.Since(mark), l => l.Contains("Glow: 1 item prefabs glow in the game, fist glow copies the effect of SwordIron"));
         }
 
         // ---- the rules the jobs rest on
