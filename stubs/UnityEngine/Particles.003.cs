@@ -63,14 +63,12 @@ namespace UnityEngine
             public ParticleSystemGradientMode mode { get; set; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
-            public Gradient gradientMin { get; set; }
             public Gradient gradientMax { get; set; }
             public Color color { get => colorMax; set => colorMax = value; }
             public Gradient gradient { get => gradientMax; set => gradientMax = value; }
 
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
-            public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMin = gradientMax = gradient; }
+            public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
         }
     }
 
@@ -92,8 +90,5 @@ namespace UnityEngine
     public partial class ParticleSystemRenderer : Renderer { }
     public partial class TrailRenderer : Renderer { }
 
-    public partial class MeshFilter : Component
-    {
-        public Mesh mesh { get; set; }
-    }
+    public partial class MeshFilter : Component { }
 }

@@ -100,7 +100,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public void Invoke() { foreach (var c in _calls.ToList()) c(); }
     }
 
@@ -108,7 +107,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
         public void Invoke(T0 arg0) { foreach (var c in _calls.ToList()) c(arg0); }
     }
 }
@@ -199,7 +197,6 @@ namespace UnityEngine.UI
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
         public bool ignoreLayout { get; set; }
     }
 
