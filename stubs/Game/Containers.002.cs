@@ -78,16 +78,20 @@ public partial class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup)
     {
+        m_visible = true;
         m_currentContainer = container;
-        m_container.gameObject.SetActive(container != null);
+        m_container?.gameObject.SetActive(container != null);
         if (container != null) m_containerGrid.UpdateInventory(container.GetInventory());
+        UpdateCraftingPanel();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hide()
     {
+        m_visible = false;
+        m_craftTimer = -1f;
         m_currentContainer = null;
-        m_container.gameObject.SetActive(false);
+        m_container?.gameObject.SetActive(false);
     }
 }
 

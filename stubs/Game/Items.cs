@@ -1,6 +1,8 @@
-// Stand-in for the game's own assembly: items lying in the world, their data, and inventories.
+// Stand-in for the game's own assembly: items lying in the world, their data and stats, and inventories.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -52,6 +54,7 @@ public partial class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public int m_quality = 1;
         public int m_worldLevel;
+        public bool m_equipped;
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
 
@@ -60,11 +63,23 @@ public partial class ItemDrop : MonoBehaviour
             public string m_name = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
+            public int m_maxQuality = 1;
             public float m_food;
+            public Sprite[] m_icons = new Sprite[0];
+            public HitData.DamageTypes m_damages, m_damagesPerLevel;
+            public float m_armor, m_armorPerLevel;
+            public float m_blockPower, m_blockPowerPerLevel;
+            public float m_movementModifier, m_eitrRegenModifier;
+            public string m_setName = "";
+            public int m_setSize;
+            public StatusEffect m_setStatusEffect, m_fullAdrenalineSE;
+            public Skills.SkillType m_skillType;
+            public Attack m_attack = new Attack();
         }
 
-        public enum ItemType { None = 0, Material = 1, Consumable = 2, Fish = 21 }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Shield, Helmet, Chest, Legs, TwoHandedWeapon, TwoHandedWeaponLeft, Fish }
 
+        /// <summary>A new item of the same kind (the shared data stays shared), with its own custom data.</summary>
         public ItemData Clone()
         {
             var c = (ItemData)MemberwiseClone();
@@ -75,9 +90,46 @@ public partial class ItemDrop : MonoBehaviour
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name;
 
+        /// <summary>The base damage plus the per-level damage for every level above 1.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showUpgrade = false)
-            => item.m_shared.m_name + "\nQuality: " + qualityLevel + "\nStack: " + (stackOverride >= 0 ? stackOverride : item.m_stack) + "/" + item.m_shared.m_maxStackSize;
+        public HitData.DamageTypes GetDamage(int quality, float worldLevel)
+        {
+            var d = m_shared.m_damages;
+            d.Add(m_shared.m_damagesPerLevel, Math.Max(0, quality - 1));
+            return d;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Math.Max(0, quality - 1) * m_shared.m_armorPerLevel;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public float GetDrawStaminaDrain() => m_shared.m_attack.m_drawStaminaDrain;
+
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
+
+        /// <summary>The item's text for the given level: name, then each stat it has.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool showStats = true)
+        {
+            var ci = CultureInfo.InvariantCulture;
+            var s = item.m_shared;
+            var sb = new StringBuilder(s.m_name);
+            if (s.m_maxStackSize > 1) sb.Append("\nStack: ").Append(stackOverride >= 0 ? stackOverride : item.m_stack).Append('/').Append(s.m_maxStackSize);
+            float dmg = item.GetDamage(qualityLevel, worldLevel).GetTotalDamage();
+            if (dmg > 0f) sb.Append("\nDamage: ").Append(dmg.ToString(ci));
+            float armor = item.GetArmor(qualityLevel, worldLevel);
+            if (armor > 0f) sb.Append("\nArmor: ").Append(armor.ToString(ci));
+            float block = item.GetBaseBlockPower(qualityLevel);
+            if (block > 0f) sb.Append("\nBlock: ").Append(block.ToString(ci));
+            if (s.m_attack.m_attackStamina > 0f) sb.Append("\nAttack stamina: ").Append(s.m_attack.m_attackStamina.ToString(ci));
+            if (s.m_attack.m_attackEitr > 0f) sb.Append("\nAttack eitr: ").Append(s.m_attack.m_attackEitr.ToString(ci));
+            if (s.m_attack.m_drawStaminaDrain > 0f) sb.Append("\nDraw stamina: ").Append(s.m_attack.m_drawStaminaDrain.ToString(ci));
+            if (s.m_movementModifier != 0f) sb.Append("\nMovement: ").Append((s.m_movementModifier * 100f).ToString(ci)).Append('%');
+            return sb.ToString();
+        }
     }
 }
 

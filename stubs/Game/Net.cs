@@ -19,6 +19,7 @@ public partial class ZDO
 {
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
     public long m_owner;
+    public bool IsOwner() => m_owner == ZNetView.m_sessionID;
 
     public string GetString(int hash, string defaultValue = "") => m_values.TryGetValue(hash, out var v) && v is string s ? s : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
@@ -67,9 +68,14 @@ public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
+    public List<Recipe> m_recipes = new List<Recipe>();
+    public List<StatusEffect> m_StatusEffects = new List<StatusEffect>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake() => instance = this;
     public GameObject GetItemPrefab(string name) => m_items.Find(p => p != null && p.name == name);
+    public GameObject GetItemPrefab(int hash) => m_items.Find(g => g != null && g.name.GetStableHashCode() == hash);
+    public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.Find(s => s != null && s.NameHash() == nameHash);
 }
 
 public static partial class Utils
