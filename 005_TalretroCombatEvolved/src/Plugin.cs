@@ -28,8 +28,16 @@ namespace Talretro.CombatEvolved
             Log.LogInfo(NAME + " " + VERSION + " loaded");
         }
 
+        private void Update()
+        {
+            Sprint.Tick();
+            if (Cfg.DebugKey.Value.IsDown()) Cfg.ShowVol.Value = !Cfg.ShowVol.Value;
+            DebugView.Tick();
+        }
+
         private void OnDestroy()
         {
+            Sprint.End("unload");
             // Removes only the patches made under this GUID.
             if (_harmony != null) _harmony.UnpatchSelf();
         }
