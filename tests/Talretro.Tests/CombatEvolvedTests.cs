@@ -100,6 +100,20 @@ namespace Talretro.Tests
         {
             P.AddStaggerDamage(10f, Vector3.back, null);
             Assert.Equal(6.335f, P.m_staggerDamage, 3);
+
+            // Stagger from a blocked hit builds up inside the block, so the blocker's poise counts too.
+            P.m_staggerDamage = 0f;
+            PoiseCfg.ShieldAdds.Value = 20f;
+            P.m_leftItem = Boot.Item005("ShieldWood", ItemDrop.ItemData.ItemType.Shield);
+            P.m_leftItem.m_shared.m_blockPower = 70f;
+            Assert.Equal(10f, PoiseGame.BlockerAddOf(P), 3);
+            P.m_blocking = true;
+            P.m_blockTimer = 0.5f;
+            var hit = Push(0f);
+            hit.m_damage.m_slash = 10f;
+            P.Damage(hit);
+            P.m_leftItem = null;
+            Assert.Equal(5.801f, P.m_staggerDamage, 3);
         }
 
         [Fact]
