@@ -314,5 +314,23 @@ namespace Talretro.Tests
             Assert.Equal(0f, Swing.HitStop(0.15f, 100f, 100f, true, false, true, 0.1f));
             Assert.Equal(0.25f, Swing.HitStop(0.15f, 100f, 100f, true, true, true, 0.1f), 4);
         }
+        [Fact]
+        public void Unload_ends_the_sprint_attack_and_removes_only_its_own_patches()
+        {
+            Running(50f);
+            Assert.True(P.StartAttack(null, false));
+            try
+            {
+                Engine.Message(Boot.Plugin<Plugin>(), "OnDestroy");
+                Assert.Equal((null, 1f), (Sprint.Current, Anim.speed));
+                var owners = Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).ToList();
+                Assert.DoesNotContain(Plugin.GUID, owners);
+                Assert.Contains(Talretro.Bossbound.Plugin.GUID, owners);
+            }
+            finally
+            {
+                new Harmony(Plugin.GUID).PatchAll(typeof(Plugin).Assembly);
+            }
+        }
     }
 }
