@@ -77,6 +77,7 @@ namespace Talretro.Host
             data.m_shared.m_name = "$item_" + name.ToLowerInvariant();
             data.m_shared.m_itemType = type;
             data.m_shared.m_maxQuality = maxQuality;
+            if (type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon) data.m_shared.m_attack = new Attack { m_attackStamina = 0f };
             db.m_items.Add(go);
             return data.m_shared;
         }

@@ -18,8 +18,8 @@ public partial class Character
     public bool IsPlayer() => this is Player;
     public bool IsBoss() => m_boss;
     public bool InWater() => transform.position.y < m_waterLevel;
-    /// <summary>Standing on something: a collider within 0.2 m below the feet.</summary>
-    public bool IsOnGround() => Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f);
+    /// <summary>Standing on something: in ground contact, with a collider within 0.2 m below the feet.</summary>
+    public bool IsOnGround() => m_groundContact && Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f);
 
     /// <summary>The steepest slope this character walks up: anything short of vertical.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly: items and their stats, attacks, recipes, crafting stations, the object database, inventories and worn equipment.
+// Stand-in for the game's own assembly: recipes, crafting stations, the object database, inventories and worn equipment.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,12 +10,6 @@ public partial class HitData
 {
     public partial struct DamageTypes
     {
-        public void Modify(float multiplier)
-        {
-            m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier; m_chop *= multiplier;
-            m_pickaxe *= multiplier; m_fire *= multiplier; m_frost *= multiplier; m_lightning *= multiplier; m_poison *= multiplier; m_spirit *= multiplier;
-        }
-
         public void Add(DamageTypes o, float times = 1f)
         {
             m_damage += o.m_damage * times; m_blunt += o.m_blunt * times; m_slash += o.m_slash * times; m_pierce += o.m_pierce * times;
@@ -23,22 +17,6 @@ public partial class HitData
             m_lightning += o.m_lightning * times; m_poison += o.m_poison * times; m_spirit += o.m_spirit * times;
         }
     }
-}
-
-/// <summary>One attack of a weapon: its costs, for the weapon and character that make it.</summary>
-public partial class Attack
-{
-    public float m_attackStamina, m_attackEitr, m_drawStaminaDrain, m_reloadStaminaDrain;
-    private Humanoid m_character;
-    private ItemDrop.ItemData m_weapon;
-
-    public void Start(Humanoid character, ItemDrop.ItemData weapon) { m_character = character; m_weapon = weapon; }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetAttackStamina() => m_attackStamina;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public static float GetAttackEitr(Character character, ItemDrop.ItemData weapon) => weapon.m_shared.m_attack.m_attackEitr;
 }
 
 public partial class Piece : MonoBehaviour
@@ -70,15 +48,11 @@ public partial class Inventory
     public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 }
 
-public partial class Character
-{
-    public bool IsDead() => m_health <= 0f;
-}
-
 public partial class Humanoid
 {
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
-    protected ItemDrop.ItemData m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_hiddenRightItem, m_hiddenLeftItem;
+    public ItemDrop.ItemData m_rightItem, m_leftItem;
+    protected ItemDrop.ItemData m_helmetItem, m_chestItem, m_legItem, m_hiddenRightItem, m_hiddenLeftItem;
     private readonly List<StatusEffect> m_equipmentStatusEffects = new List<StatusEffect>();
 
     public Inventory GetInventory() => m_inventory;
@@ -163,11 +137,9 @@ public partial class Player
 
     private readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
     private CraftingStation m_currentStation;
-    public float m_adrenaline, m_maxAdrenaline;
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
-    public float GetAdrenaline() => m_adrenaline;
     public float GetMaxAdrenaline() => m_maxAdrenaline;
 
     /// <summary>Queues the reload of the current weapon, with its stamina drain.</summary>

@@ -74,7 +74,7 @@ public partial class ItemDrop : MonoBehaviour
             public int m_setSize;
             public StatusEffect m_setStatusEffect, m_fullAdrenalineSE;
             public Skills.SkillType m_skillType;
-            public Attack m_attack = new Attack();
+            public Attack m_attack;
         }
 
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Shield, Helmet, Chest, Legs, TwoHandedWeapon, TwoHandedWeaponLeft, Fish }
@@ -106,7 +106,7 @@ public partial class ItemDrop : MonoBehaviour
         public float GetBaseBlockPower(int quality) => m_shared.m_blockPower + Math.Max(0, quality - 1) * m_shared.m_blockPowerPerLevel;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public float GetDrawStaminaDrain() => m_shared.m_attack.m_drawStaminaDrain;
+        public float GetDrawStaminaDrain() => m_shared.m_attack?.m_drawStaminaDrain ?? 0f;
 
         public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[0] : null;
 
@@ -124,9 +124,10 @@ public partial class ItemDrop : MonoBehaviour
             if (armor > 0f) sb.Append("\nArmor: ").Append(armor.ToString(ci));
             float block = item.GetBaseBlockPower(qualityLevel);
             if (block > 0f) sb.Append("\nBlock: ").Append(block.ToString(ci));
-            if (s.m_attack.m_attackStamina > 0f) sb.Append("\nAttack stamina: ").Append(s.m_attack.m_attackStamina.ToString(ci));
-            if (s.m_attack.m_attackEitr > 0f) sb.Append("\nAttack eitr: ").Append(s.m_attack.m_attackEitr.ToString(ci));
-            if (s.m_attack.m_drawStaminaDrain > 0f) sb.Append("\nDraw stamina: ").Append(s.m_attack.m_drawStaminaDrain.ToString(ci));
+            var a = s.m_attack;
+            if (a != null && a.m_attackStamina > 0f) sb.Append("\nAttack stamina: ").Append(a.m_attackStamina.ToString(ci));
+            if (a != null && a.m_attackEitr > 0f) sb.Append("\nAttack eitr: ").Append(a.m_attackEitr.ToString(ci));
+            if (a != null && a.m_drawStaminaDrain > 0f) sb.Append("\nDraw stamina: ").Append(a.m_drawStaminaDrain.ToString(ci));
             if (s.m_movementModifier != 0f) sb.Append("\nMovement: ").Append((s.m_movementModifier * 100f).ToString(ci)).Append('%');
             return sb.ToString();
         }

@@ -18,11 +18,13 @@ namespace Talretro.Tests
         private static InventoryGui Gui => InventoryGui.instance;
         private static ConfigFile Config => Boot.Plugin<Plugin>().Config;
         private readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
+        private readonly List<ItemDrop.ItemData> _worn = P.GetInventory().GetEquippedItems();
 
         public void Dispose()
         {
             Gui.Hide();
             foreach (var it in _items) { P.UnequipItem(it); P.GetInventory().RemoveItem(it); }
+            foreach (var it in _worn) P.EquipItem(it);
             P.SetCraftingStation(null);
             Forge.ExtraWanted = 0;
             foreach (var k in Config.Keys.ToList())
@@ -124,7 +126,7 @@ namespace Talretro.Tests
             a.m_attackEitr = 10f; a.m_drawStaminaDrain = 5f; a.m_reloadStaminaDrain = 10f;
             try
             {
-                a.Start(P, sword);
+                a.Start(P, sword, null);
                 Assert.Equal(18.287f, a.GetAttackStamina(), 3);
                 Assert.Equal(9.143f, Attack.GetAttackEitr(P, sword), 3);
                 Assert.Equal(4.572f, sword.GetDrawStaminaDrain(), 3);
