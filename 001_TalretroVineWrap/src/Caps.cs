@@ -60,9 +60,9 @@ internal static class Caps
             if (hit.Length == 0) return null;
 
             Stats.CapStops++;
-            // The key is the caller plus the first word of the hit, so each kind of stop per
+            // The key is the caller plus the hit without its count, so each kind of stop per
             // caller logs at most once every 15 seconds.
-            string key = what + ":" + hit.Substring(0, hit.IndexOf(' ') > 0 ? hit.IndexOf(' ') : hit.Length);
+            string key = what + ":" + hit.Substring(0, hit.LastIndexOf(' '));
             if (!s_logNext.TryGetValue(key, out float next) || Time.time >= next)
             {
                 s_logNext[key] = Time.time + 15f;

@@ -63,10 +63,12 @@ public class Plugin : BaseUnityPlugin
         if (Cfg.ShowProbes == null) return;   // before the config is bound
         try { Stats.Tick(); } catch (Exception e) { Log.LogWarning("Stats failed: " + e.Message); }
         try { VineData.Tick(); } catch (Exception e) { Log.LogWarning("Flat key failed: " + e.Message); }
-        // _drawing gives ProbeDraw.Tick one more call after ShowProbes is switched off.
+        // _drawing gives ProbeDraw.Tick one more call after ShowProbes is switched off; with the
+        // recent probes dropped, that call hides every line.
         if (!Cfg.ShowProbes.Value && !_drawing) return;
         try
         {
+            if (!Cfg.ShowProbes.Value) Probe.Recent.Clear();
             ProbeDraw.Tick();
             _drawing = Cfg.ShowProbes.Value;
         }

@@ -217,7 +217,7 @@ namespace Talretro.VineWrap
             {
                 return 0f;
             }
-            if (curve == AgeCurve.Classic)
+            if (curve == AgeCurve.Linear)
             {
                 return WrapPolicy.AgeRelax(age, fastDays, pretendDays);
             }

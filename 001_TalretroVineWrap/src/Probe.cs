@@ -315,7 +315,7 @@ namespace Talretro.VineWrap
                 r.Rz = Mathf.RoundToInt(realPos.z);
                 // Seam method from the piece's middle edge; both rolls are always consumed.
                 float mw = WrapPolicy.MidEdge(so.x, so.y, so.z);
-                SeamStyle style = WrapPolicy.StyleFor(mw, Cfg.CornerMinEdge.Value, Cfg.Style.Value, Cfg.ThickStyle.Value);
+                WrapStyle style = WrapPolicy.StyleFor(mw, Cfg.CornerMinEdge.Value, Cfg.Style.Value, Cfg.ThickStyle.Value);
                 SeamMethod pick = WrapPolicy.PickMethod(style, Cfg.Method.Value, mw, Cfg.CornerMinEdge.Value,
                     Cfg.MixShare.Value, Roll(r, 2), Roll(r, 3));
                 r.Method = pick;

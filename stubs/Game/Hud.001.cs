@@ -1,0 +1,35 @@
+// Stand-in for the game's own assembly: the day length, the message hud and what the player looks at.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public long m_dayLengthSec = 1800;
+    private void Awake() => instance = this;
+}
+
+/// <summary>Shows the messages given to the local player; the last ones are kept.</summary>
+public partial class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+    public static MessageHud instance;
+    public readonly List<string> m_shown = new List<string>();
+    private void Awake() => instance = this;
+    public void ShowMessage(MessageType type, string text) => m_shown.Add(type + ": " + text);
+}
+
+public partial class Character
+{
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == Player.m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg);
+    }
+}
+
+public partial class Player
+{
+    /// <summary>The object under the crosshair; the host sets it as the player's view moves.</summary>
+    public GameObject m_hovering;
+    public GameObject GetHoverObject() => m_hovering;
+}
