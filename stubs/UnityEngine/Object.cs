@@ -10,7 +10,7 @@ namespace UnityEngine
     public partial class Object
     {
         private static int _nextId;
-        private readonly int _id = ++_nextId;
+        private int _id = ++_nextId;
         internal bool _destroyed;
         private string _name = "";
 
@@ -57,7 +57,7 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Engine.Find(typeof(T), includeInactive).Cast<T>().ToArray();
         public static T FindObjectOfType<T>() where T : Object => Engine.Find(typeof(T), false).Cast<T>().FirstOrDefault();
 
-        internal Object ShallowCopy() => (Object)MemberwiseClone();
+        internal Object ShallowCopy() { var copy = (Object)MemberwiseClone(); copy._id = ++_nextId; return copy; }
         internal void Revive() { _destroyed = false; }
     }
 
