@@ -50,7 +50,6 @@ public partial class Vine : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int CheckGrow(Vector3 offset, int branches, Vector3 direction, float height, bool newBranch)
     {
-        if (m_vineState == VineState.ClosedEnd) return 0;
         m_sensorGrow.transform.localPosition = offset * m_size;
         int touching = 0;
         foreach (var c in m_sensorGrowColliders)
