@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly: the network session's clock, the world's data objects and their views.
+// Stand-in for the game's own assembly: the network's clock, the world's data objects and their views.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
