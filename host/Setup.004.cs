@@ -10,7 +10,6 @@ namespace Talretro.Host
     {
         static partial void SetUp004()
         {
-            if (ZNet.instance == null) new GameObject("_ZNet").AddComponent<ZNet>();
             var db = Items;
             var ground = new GameObject("_Terrain") { layer = LayerMask.NameToLayer("terrain") };
             ground.AddComponent<TerrainCollider>();

@@ -25,8 +25,17 @@ public partial class ZDO
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
 
-    public long GetLong(int hash, long defaultValue = 0L) => m_values.TryGetValue(hash, out var v) && v is long l ? l : defaultValue;
-    public float GetFloat(int hash, float defaultValue = 0f) => m_values.TryGetValue(hash, out var v) && v is float f ? f : defaultValue;
+    private T Get<T>(int key, T def) => m_values.TryGetValue(key, out var v) && v is T t ? t : def;
+    public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
+    public long GetLong(string key, long def) => Get(key.GetStableHashCode(), def);
+    public int GetInt(string key, int def) => Get(key.GetStableHashCode(), def);
+    public bool GetBool(string key, bool def) => Get(key.GetStableHashCode(), def);
+    public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
+    public float GetFloat(string key, float def) => Get(key.GetStableHashCode(), def);
+    public void Set(string key, long value) => m_values[key.GetStableHashCode()] = value;
+    public void Set(string key, int value) => m_values[key.GetStableHashCode()] = value;
+    public void Set(string key, bool value) => m_values[key.GetStableHashCode()] = value;
+    public void Set(string key, float value) => m_values[key.GetStableHashCode()] = value;
     public void Set(int hash, long value) => m_values[hash] = value;
     public void Set(int hash, float value) => m_values[hash] = value;
     public void Set(int hash, string value) => m_values[hash] = value;
@@ -37,6 +46,7 @@ public static partial class ZDOVars
     public static readonly int s_pregnant = "pregnant".GetStableHashCode();
     public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
+    public static readonly int s_plantTime = "plantTime".GetStableHashCode();
 }
 
 public partial class ZNetView : MonoBehaviour
