@@ -26,6 +26,10 @@ public partial class Humanoid : Character
 public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
+    // What the crosshair rests on; set by the host as a player's aim would set it.
+    public GameObject m_hovering;
+
+    public GameObject GetHoverObject() => m_hovering;
 
     public partial class Food
     {

@@ -74,7 +74,9 @@ public partial class ItemDrop : MonoBehaviour
             public int m_setSize;
             public StatusEffect m_setStatusEffect, m_fullAdrenalineSE;
             public Skills.SkillType m_skillType;
-            public Attack m_attack;
+            public Attack m_attack, m_secondaryAttack;
+            public float m_timedBlockBonus = 1.5f;
+            public float m_attackForce;
         }
 
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Shield, Helmet, Chest, Legs, TwoHandedWeapon, TwoHandedWeaponLeft, Fish }
@@ -98,6 +100,8 @@ public partial class ItemDrop : MonoBehaviour
             d.Add(m_shared.m_damagesPerLevel, Math.Max(0, quality - 1));
             return d;
         }
+
+        public float GetArmor() => GetArmor(m_quality, 0f);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Math.Max(0, quality - 1) * m_shared.m_armorPerLevel;

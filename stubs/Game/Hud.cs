@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly: the day length, the message hud and what the player looks at.
+// Stand-in for the game's own assembly: the day length and the message hud.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly: recipes, crafting stations, the object database, inventories and worn equipment.
+// Stand-in for the game's own assembly: recipes, crafting stations, worn equipment and its set effects.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,4 +1,4 @@
-// Stand-in for the game's own assembly: shown equipment, item stands, the quality glow of items.
+// Stand-in for the game's own assembly: shown equipment, item stands and the quality glow of items.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
