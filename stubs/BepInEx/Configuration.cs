@@ -253,8 +253,6 @@ namespace BepInEx.Configuration
         public IEnumerable<KeyCode> Modifiers => _keys?.Skip(1) ?? Enumerable.Empty<KeyCode>();
         /// <summary>True in the frame the main key goes down while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && Modifiers.All(Input.GetKey);
         public string Serialize() => string.Join(" + ", (_keys ?? new[] { KeyCode.None }).Select(k => k.ToString()));
         public static KeyboardShortcut Deserialize(string s)
         {

@@ -61,7 +61,6 @@ public partial class SEMan
     protected readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
     public SEMan(Character character) { m_character = character; }
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(s => s.NameHash() == nameHash);
 

@@ -155,7 +155,6 @@ namespace UnityEngine
             return co;
         }
         internal static void StopCoroutine(Coroutine co) { if (co != null) { co.Done = true; _coroutines.Remove(co); } }
-        internal static void StopCoroutines(MonoBehaviour owner) { foreach (var c in _coroutines.Where(c => c.Owner == (object)owner).ToList()) StopCoroutine(c); }
 
         private static void RunCoroutines()
         {
@@ -274,10 +273,8 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static double timeAsDouble => time;
 
         internal static void Advance(float dt)

@@ -17,9 +17,7 @@ namespace UnityEngine
     public static partial class Application
     {
         public static bool isBatchMode { get; set; } = true;
-        public static bool isPlaying => true;
         public static string version => "1.0";
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
         public static void Quit() => Engine.Quit();
     }
 
@@ -39,19 +37,14 @@ namespace UnityEngine
     {
         private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         private static readonly Dictionary<KeyCode, int> Down = new Dictionary<KeyCode, int>();
-        private static readonly Dictionary<KeyCode, int> Up = new Dictionary<KeyCode, int>();
         public static Vector3 mousePosition { get; set; }
 
         /// <summary>Presses a key: it reads as down during the next frame and held until released.</summary>
         public static void Press(KeyCode k) { if (Held.Add(k)) Down[k] = Time.frameCount + 1; }
-        public static void Release(KeyCode k) { if (Held.Remove(k)) Up[k] = Time.frameCount + 1; }
+        public static void Release(KeyCode k) => Held.Remove(k);
 
         public static bool GetKey(KeyCode k) => Held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => Down.TryGetValue(k, out var f) && f == Time.frameCount;
-        public static bool GetKeyUp(KeyCode k) => Up.TryGetValue(k, out var f) && f == Time.frameCount;
-        public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static bool anyKeyDown { get { foreach (var k in Held) if (GetKeyDown(k)) return true; return false; } }
     }
 }

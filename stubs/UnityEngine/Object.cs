@@ -232,7 +232,6 @@ namespace UnityEngine
         public bool IsInvoking(string methodName) => Engine.IsInvoking(this, methodName);
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     public sealed class Coroutine : YieldInstruction

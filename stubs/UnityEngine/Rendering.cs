@@ -7,7 +7,6 @@ namespace UnityEngine
     public partial class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public partial class Material : Object
@@ -36,14 +35,12 @@ namespace UnityEngine
         public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, value); }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
         public Vector3 GetPosition(int index) => _positions[index];
-        public void SetPositions(Vector3[] positions) { _positions = (Vector3[])positions.Clone(); }
     }
 
     public partial class Sprite : Object { }

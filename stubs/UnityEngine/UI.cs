@@ -140,10 +140,7 @@ namespace UnityEngine.UI
         public float colorMultiplier;
     }
 
-    public partial struct SpriteState
-    {
-        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
-    }
+    public partial struct SpriteState { }
 
     public partial struct Navigation
     {
