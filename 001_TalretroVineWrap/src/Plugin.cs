@@ -75,9 +75,10 @@ public class Plugin : BaseUnityPlugin
         catch (Exception e)
         {
             Log.LogWarning("Probe view failed, switching it off: " + e.Message);
-            // The view is switched off so the same failure is not logged every frame.
+            // The view is switched off so the same failure is not logged every frame. A failure
+            // while drawing still gets the one more call that hides the lines.
+            _drawing = Cfg.ShowProbes.Value;
             Cfg.ShowProbes.Value = false;
-            _drawing = false;
         }
     }
 

@@ -50,9 +50,10 @@ public class Plugin : BaseUnityPlugin
         {
             Log.LogWarning($"Ray view failed, switching it off: {e.Message}");
             // Switching the setting off stops the per-frame retry, so the warning is logged once
-            // rather than every frame. The one more tick still runs and hides the lines.
+            // rather than every frame. A failure while drawing still gets the one more tick that
+            // hides the lines.
+            _drawing = Cfg.ShowRays.Value;
             Cfg.ShowRays.Value = false;
-            _drawing = true;
         }
     }
 

@@ -339,7 +339,21 @@ namespace Talretro.Tests
             Cfg.ShowProbes.Value = false;
             Engine.Frame(); Engine.Frame();
             Assert.Equal(0, Active());
+
+            // A draw that fails switches the view off, and the lines still go.
+            Cfg.ShowProbes.Value = true;
+            Grow(Beam(175), Fwd);
+            Engine.Frame();
+            Assert.Equal(17, Active());
+            var fault = new Harmony("test.draw");
+            fault.Patch(AccessTools.Method(typeof(ProbeDraw), "Tick"), prefix: new HarmonyMethod(typeof(VineWrapTests), nameof(FailOnce)));
+            try { s_fail = true; Engine.Frame(); Engine.Frame(); }
+            finally { fault.UnpatchSelf(); }
+            Assert.False(Cfg.ShowProbes.Value);
+            Assert.Equal(0, Active());
         }
+        private static bool s_fail;
+        private static void FailOnce() { if (s_fail) { s_fail = false; throw new InvalidOperationException("no lines"); } }
 
         [Fact]
         public void The_stats_summary_counts_the_wraps_of_the_period()
