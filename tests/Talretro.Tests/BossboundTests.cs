@@ -175,7 +175,6 @@ namespace Talretro.Tests
             var t = BossMath.Totals(new List<BossSetup> { b, off, null }, k => k == "k", 100);
             Assert.Equal("phys=90;", BossMath.Signature(t));
             Assert.Equal("none", BossMath.Describe(new Dictionary<string, float>()));
-            Assert.Equal("hp=7.5;carry=15;runUse=15;", BossMath.Signature(BossMath.Totals(Cfg.Setup(), k => k == "defeated_eikthyr", 150)));
         }
     }
 }

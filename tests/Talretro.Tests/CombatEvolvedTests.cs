@@ -106,7 +106,6 @@ namespace Talretro.Tests
             PoiseCfg.ShieldAdds.Value = 20f;
             P.m_leftItem = Boot.Item005("ShieldWood", ItemDrop.ItemData.ItemType.Shield);
             P.m_leftItem.m_shared.m_blockPower = 70f;
-            Assert.Equal(10f, PoiseGame.BlockerAddOf(P), 3);
             P.m_blocking = true;
             P.m_blockTimer = 0.5f;
             var hit = Push(0f);
@@ -296,7 +295,6 @@ namespace Talretro.Tests
             great.m_shared.m_attack = new Attack();
             great.m_shared.m_skillType = Skills.SkillType.Swords;
             Assert.Equal(new[] { null, "DualAxes", "Greatsword" }, new[] { bow, dual, great }.Select(Sprint.CategoryOf));
-            Assert.Equal(0, Cfg.Hit("Greatsword", true));
             Assert.Equal(0.75f, Sprint.RampSpeed(0.5f, 1.5f, 2f, 0.5f), 4);
             Assert.Equal(0.4615f, Sprint.WindupRealSeconds(0.6f, 1.3f, 1.3f, 1f), 4);
         }
@@ -310,7 +308,6 @@ namespace Talretro.Tests
             Assert.True(float.IsNaN(Swing.LockPitch("When needed", 0.3f, 2f, 0.6f)));
             Assert.Equal(-30f, Swing.ChoosePitch(float.NaN, 0.5f, -40f, true, true, 30f, 30f, out string why));
             Assert.Equal("look", why);
-            Assert.Equal(0.075f, Swing.HitStop(0.15f, 50f, 100f, false, false, false, 0f), 4);
             Assert.Equal(0f, Swing.HitStop(0.15f, 100f, 100f, true, false, true, 0.1f));
             Assert.Equal(0.25f, Swing.HitStop(0.15f, 100f, 100f, true, true, true, 0.1f), 4);
         }

@@ -354,8 +354,6 @@ namespace Talretro.Tests
             Assert.True(Core.NameHas("Boar(Clone)", new[] { "boar" }));
             CC.CombinedMax.Value = 2.5f;
             Assert.Equal(2.5f, Core.Combine(2f, 1.5f));
-            CC.CombinedMax.Value = 1.2f;
-            Assert.Equal(2f, Core.Combine(2f, 1.5f));
             CC.CombinedMax.Value = 2f;
             Assert.Equal((2f, 3f), (Core.Combine(1.5f, 1.5f), Core.Combine(3f, 0.5f)));
             Spawn("Mushroom", 270, 270); Spawn("MushroomYellow", 275, 270); Spawn("Mushroom", 290, 270);

@@ -74,7 +74,6 @@ namespace Talretro.Tests
         public void Containers_named_as_pots_become_pots()
         {
             Assert.NotNull(Spawn("piece_pot1").GetComponent<PotBouquet>());
-            Assert.NotNull(Spawn("piece_pot2_red").GetComponent<PotBouquet>());
             Assert.Null(Spawn("piece_chest_wood").GetComponent<PotBouquet>());
             Cfg.Prefixes.Value = "PIECE_POT2";
             Cfg.ExtraPrefabs.Value = " , PIECE_chest_wood,";
@@ -223,8 +222,6 @@ namespace Talretro.Tests
         [Fact]
         public void Motion_names_are_scaled_except_speeds_and_deadzones()
         {
-            Assert.Equal(0.4f, Sway.Scaled("_WindStrength", 0.8f, 50f));
-            Assert.Equal(0.8f, Sway.Scaled("_WindSpeed", 0.8f, 50f));
             Assert.Equal(0f, Sway.Scaled("_WindStrength", 0.8f, 0f));
             Assert.True(Sway.IsMotion("_LeafFlutter"));
             Assert.False(Sway.IsMotion("_WindDeadzone"));

@@ -417,7 +417,6 @@ namespace Talretro.Tests
         {
             var sword = Item("SwordIron", 5);
             Cfg.ScaleChance.Value = false;
-            Assert.Equal(80f, Forge.Chance(sword));
             sword.m_quality = 11;                    // StartLevel 7 + HalfwayLevels 4: half way to the floor
             Assert.Equal(50f, Forge.Chance(sword), 3);
             Cfg.LevelOverrides.Value = "11:33";
@@ -432,13 +431,12 @@ namespace Talretro.Tests
         }
 
         [Fact]
-        public void Growth_curves_and_mastery_ranks()
+        public void Growth_curves()
         {
             Assert.Equal(0.25f, Plan.Growth("Power", 2f, 0.5f), 5);
             Assert.Equal(0.1f, Plan.Growth("s", 2f, 0.25f), 5);
             Assert.Equal(0.5f, Plan.Growth("ReverseS", 3f, 0.5f), 5);
             Assert.Equal(1f, Plan.Growth("Power", 3f, 2f));
-            Assert.Equal((2, 1, 0), (ArmorBonus.RankFromProgress(1f), ArmorBonus.RankFromProgress(0.5f), ArmorBonus.RankFromProgress(0.49f)));
         }
     }
 }

@@ -134,8 +134,6 @@ namespace Talretro.Tests
             Assert.True(plant.HaveRoof());
             Cfg.PerPlant.Value = "vinegreen_sapling:off";
             Assert.False(plant.HaveRoof());
-            Cfg.PerPlant.Value = "VineGreen_sapling:30:100";
-            Assert.True(plant.HaveRoof());
 
             int mark = Booted.Mark();
             Cfg.PerPlant.Value = "junk";

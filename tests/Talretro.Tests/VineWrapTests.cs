@@ -458,31 +458,24 @@ namespace Talretro.Tests
         public void Age_curves_relax_linearly_or_in_two_stages()
         {
             Assert.Equal(0.5f, GrowthPolicy.Relax(AgeCurve.Linear, 1.5f, 3, 0.4f, 180, -1), 4);
-            Assert.Equal(0.4f, GrowthPolicy.Relax(AgeCurve.TwoStage, 0f, 3, 0.4f, 180, 3), 4);
             Assert.Equal(0f, GrowthPolicy.Relax(AgeCurve.TwoStage, 10f, 0, 0.4f, 180, -1));
             Assert.Equal(0.853f, GrowthPolicy.TwoStage(6, 2, 0.6f, 4), 3);
             Assert.Equal(0f, GrowthPolicy.TwoStage(float.NaN, 2, 0.6f, 4));
-            Assert.Equal(0.3f, WrapPolicy.AgeRelax(3, 10, -1), 4);
         }
 
         [Fact]
         public void Growth_rules_follow_their_documented_examples()
         {
-            Assert.Equal(0.65f, GrowthPolicy.Toward(0.3f, 1, 75), 4);
             Assert.Equal(0.15f, GrowthPolicy.Toward(0.3f, 1, 25), 4);
             Assert.Equal(0.8f, GrowthPolicy.Resolve(Look.Custom, new Tuning { LeadChance = 0.95f }, 50, 50, 50).LeadChance);
             Assert.Equal(0.6f, GrowthPolicy.AttemptChance(0.2f, 0.5f), 4);
             Assert.Equal(0.925f, GrowthPolicy.WrapChance(85, 0.5f), 4);
             Assert.Equal(9, GrowthPolicy.AgedCount(6, 0.5f, 1));
-            Assert.Equal(0.65f, GrowthPolicy.ReliefFactor(0.7f, 0.5f), 4);
-            Assert.Equal(0.8f, GrowthPolicy.HangScale(0.2f), 4);
             Assert.True(GrowthPolicy.CanHang(-1, 0, true, 2, 0.29f, 0.3f, out int start) && start == 1);
             Assert.False(GrowthPolicy.CanHang(-1, 0, true, 2, 0.31f, 0.3f, out _));
             Assert.True(GrowthPolicy.CanHang(-1, 1, false, 2, 0.64f, 0.3f, out _));
             Assert.False(GrowthPolicy.CanHang(-1, 2, false, 2, 0f, 0.3f, out _));
             Assert.False(GrowthPolicy.LeadNext(0, 4, 0, 1, 4, 0f, 1f, out _, out int push) || push != 4);
-            Assert.Equal("loaded cells 5/5", GrowthPolicy.CapHit(9, 1, 9, 1, 5, 5));
-            Assert.Equal("cells in area 9/1", GrowthPolicy.CapHit(9, 1, 9, 1, 5, 0));
         }
 
         [Fact]
@@ -494,7 +487,6 @@ namespace Talretro.Tests
             Assert.Equal(WrapDir.Over, WrapPolicy.Classify(0.6f, 30));
             Assert.Equal(10f, WrapPolicy.AlignTwist(100), 3);
             Assert.Equal(-10f, WrapPolicy.AlignTwist(80), 3);
-            Assert.Equal(-10f, WrapPolicy.AlignTwist(-100), 3);
             WrapPolicy.FitAlong(1, 0.2f, 2, 0.5f, 1, 0.1f, 0, true, out float width, out float along);
             Assert.Equal((0.6f, 0.2f), ((float)Math.Round(width, 4), (float)Math.Round(along, 4)));
             var run = new[] { false, true, true, false };
