@@ -21,9 +21,11 @@ public partial class Character
     /// <summary>Standing on something: in ground contact, with a collider within 0.2 m below the feet.</summary>
     public bool IsOnGround() => m_groundContact && Physics.Raycast(transform.position + Vector3.up * 0.1f, Vector3.down, 0.3f);
 
-    /// <summary>The steepest slope this character walks up: anything short of vertical.</summary>
+    // The steepest slope this character walks up, in degrees.
+    public float m_slideAngle = 90f;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float GetSlideAngle() => 90f;
+    public float GetSlideAngle() => m_slideAngle;
 }
 
 public partial class Humanoid
