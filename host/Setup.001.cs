@@ -8,7 +8,7 @@ namespace Talretro.Host
         public static GameObject VinePrefab { get; private set; }
 
         // The network clock, the day length and the message hud, then the vine prefab (kept under an inactive root,
-        // out of the world, as the game's prefabs are).
+        // out of the world, as the game's prefabs are, and registered in the prefab scene).
         static partial void SetUp001()
         {
             new GameObject("_ZNet").AddComponent<ZNet>();
@@ -31,6 +31,7 @@ namespace Talretro.Host
             vine.m_sensorGrow.size = new Vector3(0.3f, 0.5f, 0.5f);
             vine.m_sensorGrow.isTrigger = true;
             vine.m_sensorGrowColliders.Add(vine.m_sensorGrow);
+            Scene.m_prefabs.Add(VinePrefab);
         }
     }
 }

@@ -59,13 +59,13 @@ public partial class Vine : MonoBehaviour
         return 1;
     }
 
-    /// <summary>Instantiates the new cell at the offset, sized within the scale range, one step further from the
-    /// root, closed at its end by the close-end chance; it joins the loaded vines on its Awake.</summary>
+    /// <summary>Instantiates the new cell from the vine's prefab at the offset, sized within the scale range, one step
+    /// further from the root, closed at its end by the close-end chance; it joins the loaded vines on its Awake.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Grow(Vector3 offset, Vector3 direction, int branches, float height, bool newBranch)
     {
-        var cell = Instantiate(gameObject, transform.position + transform.rotation * (offset * m_size), transform.rotation).GetComponent<Vine>();
-        cell.name = name;
+        var prefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject));
+        var cell = Instantiate(prefab, transform.position + transform.rotation * (offset * m_size), transform.rotation).GetComponent<Vine>();
         cell.transform.localScale = Vector3.one * Random.Range(m_minScale, m_maxScale);
         cell.m_originOffset = m_originOffset + direction;
         float close = Mathf.Min(m_maxCloseEndChance, m_closeEndChance + m_closeEndChancePerBranch * (branches + (newBranch ? 1 : 0)) + m_closeEndChancePerHeight * height);

@@ -224,6 +224,7 @@ namespace Talretro.Tests
             Assert.NotSame(v, cell);
             Assert.Equal(2, Zdo(cell).GetInt(Drape.HangKey, 0));
             Assert.True(cell.transform.position == new Vector3(5, 2, 0));
+            Assert.Equal((1f, 1f), (cell.m_minScale, cell.m_maxScale));
         }
 
         [Fact]
@@ -263,6 +264,8 @@ namespace Talretro.Tests
             Assert.Equal(1, Grow(v, Fwd));
             Assert.Equal(Vine.VineState.Growing, Newest.m_vineState);
             Assert.Equal(0.2f, v.m_closeEndChance);
+            // The new cell comes from the prefab, so it takes none of the relieved chances as its own.
+            Assert.Equal((0.2f, 1f), (Newest.m_closeEndChance, Newest.m_maxCloseEndChance));
         }
 
         [Fact]
