@@ -57,7 +57,8 @@ public partial class Attack
         if (m_time >= m_animLength) m_done = true;
     }
 
-    /// <summary>A melee swing hits every other character within its range and arc, and the attacker freezes on any hit.</summary>
+    /// <summary>A melee swing hits every other character within its range and arc with the weapon's damage at its quality,
+    /// and the attacker freezes on any hit.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnAttackTrigger()
     {
@@ -71,7 +72,7 @@ public partial class Attack
             Vector3 to = c.GetCenterPoint() - origin;
             if (c == m_character || c.IsDead() || Vector3.Angle(dir, to) > m_attackAngle / 2f ||
                 to.magnitude > m_attackRange + c.GetRadius() + m_attackRayWidth + m_attackRayWidthCharExtra) continue;
-            var hit = new HitData { m_damage = m_weapon.m_shared.m_damages, m_dir = dir, m_point = c.GetCenterPoint(),
+            var hit = new HitData { m_damage = m_weapon.GetDamage(m_weapon.m_quality, m_weapon.m_worldLevel), m_dir = dir, m_point = c.GetCenterPoint(),
                                     m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier, m_staggerMultiplier = m_staggerMultiplier };
             hit.m_damage.Modify(m_damageMultiplier);
             c.Damage(hit);

@@ -86,9 +86,17 @@ namespace Talretro.Tests
         [Fact]
         public void Weapon_damage_past_the_stock_max_follows_the_curve()
         {
-            var sword = Item("SwordIron", 15);
+            var sword = Item("SwordIron", 15, wear: true);
             Assert.Equal(143f, sword.GetDamage(15, 0f).m_slash);
             Assert.Equal(100f, sword.GetDamage(4, 0f).m_slash);
+            // A swing's hit takes the damage at the sword's own quality.
+            var boar = new GameObject("Boar").AddComponent<Character>();
+            boar.transform.position = P.transform.position + P.transform.rotation * new Vector3(0f, 1f, 1f);
+            boar.m_health = 1000f;
+            Assert.True(P.StartAttack(null, false));
+            Engine.Run(1.5f, 0.05f);
+            UnityEngine.Object.DestroyImmediate(boar.gameObject);
+            Assert.Equal(857f, boar.m_health);
             Cfg.Enabled.Value = false;
             Assert.Equal(210f, sword.GetDamage(15, 0f).m_slash);
         }
