@@ -6,7 +6,7 @@ namespace Talretro.CombatEvolved
     /// <summary>
     /// Decides the sprint attack (or the normal-swing speeds) before the game starts an attack,
     /// hands the chosen combo hit on through the last attack, and begins it before the start pays
-    /// its stamina. A start that fails ends it again.
+    /// its stamina. A start that fails ends it again and gives back the adrenaline it paid.
     /// </summary>
     [HarmonyPatch(typeof(Humanoid), "StartAttack")]
     internal static class SprintP_Start
@@ -26,8 +26,10 @@ namespace Talretro.CombatEvolved
         static void Postfix(Humanoid __instance, bool __result, bool __state)
         {
             if (!__state || Sprint.Pending == null) return;
-            if (__result) Sprint.Current = Sprint.CurrentAttackOf(__instance);
-            else Sprint.End("not started");
+            if (__result) { Sprint.Current = Sprint.CurrentAttackOf(__instance); return; }
+            // No swing started, so the adrenaline that Begin paid goes back.
+            Sprint.Pending.Player.AddAdrenaline(Mathf.Max(0f, Sprint.Pending.V.AdrenalineCost));
+            Sprint.End("not started");
         }
     }
 

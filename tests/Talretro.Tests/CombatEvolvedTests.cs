@@ -157,6 +157,12 @@ namespace Talretro.Tests
         public void A_running_attack_is_the_sprint_attack_with_its_lunge_and_scaled_range()
         {
             Cfg.VolRange.Value = 120f;
+            // A press whose attack the game refuses for want of stamina keeps its adrenaline.
+            Running(40f);
+            P.m_stamina = 5f;
+            Assert.False(P.StartAttack(null, false));
+            Assert.Equal(40f, P.m_adrenaline);
+            P.m_stamina = 100f;
             Running(50f);
             int mark = Booted.Mark();
             Assert.True(P.StartAttack(null, false));
