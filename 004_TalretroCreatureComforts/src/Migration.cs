@@ -67,7 +67,8 @@ namespace Talretro.CreatureComforts
                 // An old value equal to the listed one is not carried over, so the entry keeps its
                 // current value.
                 if (ChangedDefaults.TryGetValue(s, out udef) && Same(old, udef)) return;
-                e.SetSerializedValue(old);
+                // Converted here so that a value that cannot be read throws to the warning below and is not counted.
+                e.BoxedValue = TomlTypeConverter.ConvertToValue(old, e.SettingType);
                 Migrated++;
             }
             catch (Exception ex) { Plugin.Log.LogWarning("Migration: " + section + "/" + key + ": " + ex.Message); }

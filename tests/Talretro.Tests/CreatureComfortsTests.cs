@@ -61,19 +61,22 @@ namespace Talretro.Tests
         {
             var dir = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(dir, "talretro.animalhousebandry.cfg"),
-                "[2 - Straw bonus]\nStrawRadius = 3\nBreedingSpeedMultiplierInStraw = 2\n[6 - LoxHouse]\nSpecies = Lox,Troll\n");
+                "[2 - Straw bonus]\nStrawRadius = 3\nBreedingSpeedMultiplierInStraw = 2\n[3 - PigHouse digging]\nDigSeconds = lots\n[6 - LoxHouse]\nSpecies = Lox,Troll\n");
             var c = new ConfigFile(Path.Combine(dir, "talretro.creaturecomforts.cfg"), false);
-            int before = Migration.Migrated;
+            int before = Migration.Migrated, mark = Booted.Mark();
             try
             {
                 Migration.Load(c);
                 var radius = c.Bind("2 - Straw bonus", "StrawRadius", 1.5f, "");
                 var breed = c.Bind("2 - Straw bonus", "BreedingSpeedMultiplierInStraw", 1.5f, "");
                 var lox = c.Bind("6 - LoxHouse", "Species", "Lox,Asksvin", "");
+                var dig = c.Bind("3 - PigHouse digging", "DigSeconds", 3f, "");
                 Migration.Apply(radius, "2 - Straw bonus", "StrawRadius");
                 Migration.Apply(breed, "2 - Straw bonus", "BreedingSpeedMultiplierInStraw");
                 Migration.Apply(lox, "6 - LoxHouse", "Species");
-                Assert.Equal((3f, 1.5f, "Lox,Troll"), (radius.Value, breed.Value, lox.Value));
+                Migration.Apply(dig, "3 - PigHouse digging", "DigSeconds");
+                Assert.Equal((3f, 1.5f, "Lox,Troll", 3f), (radius.Value, breed.Value, lox.Value, dig.Value));
+                Assert.Single(Booted.Since(mark), l => l.Contains("Migration: 3 - PigHouse digging/DigSeconds: "));
                 Assert.Equal(2, Migration.Migrated - before);
             }
             finally
