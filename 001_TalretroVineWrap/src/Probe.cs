@@ -219,9 +219,9 @@ namespace Talretro.VineWrap
             r.Gx = Mathf.RoundToInt(cellPos.x / 2f);
             r.Gy = Mathf.RoundToInt(cellPos.y / 2f);
             r.Gz = Mathf.RoundToInt(cellPos.z / 2f);
-            // Rnd is filled only when neither randomMode nor Deterministic is set; otherwise every
-            // roll comes from the position hash, so the same spot yields the same rolls.
-            if (!randomMode && !Cfg.Deterministic.Value)
+            // Rnd is filled in randomMode or when Deterministic is off; otherwise every roll comes
+            // from the position hash, so the same spot yields the same rolls.
+            if (randomMode || !Cfg.Deterministic.Value)
             {
                 r.Rnd = new float[12];
                 for (int i = 0; i < r.Rnd.Length; i++) r.Rnd[i] = UnityEngine.Random.value;
@@ -664,8 +664,8 @@ namespace Talretro.VineWrap
             }
             if (!sawVine || factor <= 1e-4f) return null; // other vines only count within the crowding factor
 
-            // The enlarged pass runs only after a vine was seen in the plain box; a vine that sits
-            // only inside the enlarged box is then found here.
+            // The scaled pass runs only after a vine was seen in the plain box; the factor is at most
+            // 1, so a vine outside the plain box can't sit inside the scaled one.
             n = Physics.OverlapBoxNonAlloc(boxCenter, boxHalf * factor, s_cols, r.Rot, solid);
             for (int i = 0; i < n; i++)
             {

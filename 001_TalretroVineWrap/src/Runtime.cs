@@ -121,7 +121,7 @@ namespace Talretro.VineWrap
             }
             s_next = Time.time + m * 60f;
             // A quiet period writes no line.
-            if (Wraps + Under + Hangs + LeadStarts + LeadPushes + CapStops + Tries + RoofSearch + Relieved == 0)
+            if (Wraps + Under + Hangs + LeadStarts + LeadPushes + CapStops + Tries + GapFills + RoofSearch + Relieved == 0)
             {
                 return;
             }

@@ -142,6 +142,12 @@ namespace Talretro.Tests
             Engine.Run(20.5f, 0.5f);
             Grow(v, Fwd);
             Assert.Equal(tries + 2, Stats.Tries);
+
+            // A try that goes ahead rolls the cell's looks afresh, not from the spot's hash.
+            Cfg.RandomBaseChance.Value = 1f; Cfg.Variety.Value = 100;
+            UnityEngine.Random.ValueSource = () => 0f;
+            Assert.Equal(1, Grow(Beam(45), Fwd));
+            Assert.Equal(0.7f, Newest.transform.localScale.x, 3);
         }
 
         [Fact]
