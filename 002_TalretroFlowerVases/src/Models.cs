@@ -699,6 +699,7 @@ namespace Talretro.FlowerVases
                 // not changed.
                 Mesh nm = new Mesh();
                 nm.name = src.name + "_bloom";
+                if (nv.Count > 65535) { nm.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32; }
                 nm.SetVertices(nv);
                 nm.SetUVs(0, nu);
                 if (hasN) { nm.SetNormals(nn); }

@@ -50,6 +50,7 @@ namespace UnityEngine
         private Vector3[] _vertices = new Vector3[0];
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
         public Bounds bounds { get; set; }
+        public Rendering.IndexFormat indexFormat { get; set; }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -63,4 +64,5 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
 }
