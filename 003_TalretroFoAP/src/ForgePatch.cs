@@ -212,11 +212,11 @@ namespace Talretro.FoAP
                 int stockTier = int.Parse(nm.Groups[1].Value);
                 // A tier override changes only the tier. Weapon or armor still comes from the
                 // stock idol name.
-                int kind = nm.Groups[2].Value == "Weapon" ? 0 : 1;
+                int kind = nm.Groups[2].Value == "Weapon" ? ItemKind.Weapon : ItemKind.Armor;
                 int tier;
                 float cap;
                 if (!TierOv.TryGetValue(prefab, out tier)) tier = stockTier;
-                cap = kind == 0 ? WMax[tier] : AMax[tier];
+                cap = kind == ItemKind.Weapon ? WMax[tier] : AMax[tier];
 
                 ItemPlan p = new ItemPlan { Prefab = prefab, Tier = tier, Kind = kind, MaxLevel = (int)cap };
                 ItemDrop use = original;              // the idol the recipe should ask for
@@ -251,7 +251,7 @@ namespace Talretro.FoAP
                 Items[prefab] = p;
                 n++;
                 if (Cfg.LogDetails.Value)
-                    Plugin.Log.LogInfo("plan: " + prefab + " tier " + tier + (kind == 0 ? " weapon" : " armor")
+                    Plugin.Log.LogInfo("plan: " + prefab + " tier " + tier + (kind == ItemKind.Weapon ? " weapon" : " armor")
                         + ", max level " + p.MaxLevel + (p.HasOv ? ", overridden" : ""));
             }
             Plugin.Log.LogInfo("Power plan applied to " + n + " Forge items (" + swaps + " idol swaps)");
@@ -296,7 +296,7 @@ namespace Talretro.FoAP
             L = Math.Min(L, cap);
 
             int t = p.Tier;
-            if (p.Kind == 0)
+            if (p.Kind == ItemKind.Weapon)
             {
                 float x = (float)(L - mq) / (cap - mq);
                 // With WK 2, linear growth, stock top 4 and cap 10, level 7 gives 1.5.
@@ -329,7 +329,7 @@ namespace Talretro.FoAP
         {
             if (!Cfg.Enabled.Value || w == null || w.m_shared == null) return 1f;
             ItemPlan p = Get(w);
-            if (p == null || p.Kind != 0) return 1f;
+            if (p == null || p.Kind != ItemKind.Weapon) return 1f;
             float dmg = Mult(w, p, w.m_quality, false);
             // The part of the multiplier not given to damage lowers costs instead. With DmgShare
             // 0.85 and multiplier 2, damage gets 2^0.85 ≈ 1.80 and costs get 2^-0.15 ≈ 0.90.
@@ -343,7 +343,7 @@ namespace Talretro.FoAP
         {
             if (!Cfg.Enabled.Value || w == null || w.m_shared == null) return 1f;
             ItemPlan p = Get(w);
-            if (p == null || p.Kind != 0) return 1f;
+            if (p == null || p.Kind != ItemKind.Weapon) return 1f;
             float dmg = Mult(w, p, quality, false);
             return dmg != 1f ? Mathf.Pow(dmg, -(1f - DmgShare)) : 1f;
         }
@@ -414,7 +414,7 @@ namespace Talretro.FoAP
             int mq = __instance.m_shared.m_maxQuality;
             if (quality <= mq) return;
             ItemPlan p = Plan.Get(__instance);
-            if (p == null || p.Kind != 0) return;
+            if (p == null || p.Kind != ItemKind.Weapon) return;
             float mult = Plan.Mult(__instance, p, quality, false);
             if (mult == 1f) return;
 
@@ -439,7 +439,7 @@ namespace Talretro.FoAP
             int mq = __instance.m_shared.m_maxQuality;
             if (quality <= mq) return;
             ItemPlan p = Plan.Get(__instance);
-            if (p == null || p.Kind != 1) return;
+            if (p == null || p.Kind != ItemKind.Armor) return;
             // Shield armor is left stock. Shields grow through block power instead.
             if (__instance.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) return;
             float mult = Plan.Mult(__instance, p, quality, false);
@@ -459,7 +459,7 @@ namespace Talretro.FoAP
             if (quality <= mq) return;
 
             ItemPlan p = Plan.Get(__instance);
-            if (p != null && p.Kind == 0 && Cfg.WeaponBlockEnabled.Value
+            if (p != null && p.Kind == ItemKind.Weapon && Cfg.WeaponBlockEnabled.Value
                 && __instance.m_shared.m_blockPower > 0f)
             {
                 ItemDrop.ItemData.ItemType wit = __instance.m_shared.m_itemType;
@@ -481,7 +481,7 @@ namespace Talretro.FoAP
                 return;
             }
 
-            if (p == null || p.Kind != 1) return;
+            if (p == null || p.Kind != ItemKind.Armor) return;
             if (__instance.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Shield) return;
             float mult = Plan.Mult(__instance, p, quality, true);
             if (mult == 1f) return;

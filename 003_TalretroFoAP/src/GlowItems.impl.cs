@@ -102,7 +102,7 @@ namespace Talretro.FoAP
             if (!Cfg.Enabled.Value || !Cfg.CustomizeEnabled.Value || it == null || it.m_shared == null)
                 return false;
             ItemPlan p = Plan.Get(it);
-            if (p == null || p.Kind != 0)
+            if (p == null || p.Kind != ItemKind.Weapon)
                 return false;
             if (PrefabGlows(it.m_dropPrefab != null ? it.m_dropPrefab.name : null))
                 return true;
