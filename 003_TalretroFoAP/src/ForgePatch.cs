@@ -422,8 +422,7 @@ namespace Talretro.FoAP
             // only the curve applies. This inner call returns early here because its quality is
             // not above the stock top.
             HitData.DamageTypes d = __instance.GetDamage(mq, worldLevel);
-            float share = Plan.DmgShare;
-            d.Modify(Mathf.Pow(mult, share));
+            d.Modify(Mathf.Pow(mult, Plan.DmgShare));
             if (Cfg.RoundStats.Value) Plan.RoundDamage(ref d);
             __result = d;
         }
@@ -532,8 +531,7 @@ namespace Talretro.FoAP
         [HarmonyPostfix]
         static void Postfix(Player __instance)
         {
-            var w = ((Humanoid)__instance).GetCurrentWeapon();
-            float f = Plan.CostFactor(w);
+            float f = Plan.CostFactor(__instance.GetCurrentWeapon());
             if (f == 1f || Queue == null) return;
             var q = Queue.GetValue(__instance) as System.Collections.IList;
             if (q == null || q.Count == 0) return;

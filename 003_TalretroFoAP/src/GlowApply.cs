@@ -316,7 +316,7 @@ namespace Talretro.FoAP
             // No donor yet means no fist glow.
             if (donor == null) return null;
 
-            GameObject fx = UnityEngine.Object.Instantiate(((Component)donor).gameObject, inst.transform, false);
+            GameObject fx = UnityEngine.Object.Instantiate(donor.gameObject, inst.transform, false);
             // This name is what Apply and GlowSync look for; they must stay in step.
             fx.name = "FoapFistGlow";
             foreach (Renderer r in fx.GetComponentsInChildren<Renderer>(true))
@@ -400,8 +400,7 @@ namespace Talretro.FoAP
 
                 // Strength is held to 0–10 before the intensity formula.
                 float strength = Mathf.Clamp(s.Strength, 0f, 10f);
-                float target = GlowRules.Intensity(b.BaseIntensity, strength);
-                sc.intensity = target;
+                sc.intensity = GlowRules.Intensity(b.BaseIntensity, strength);
                 if (ApplyIntensity != null) ApplyIntensity.Invoke(sc, null);
 
                 // White is passed only as a placeholder; with colour off Colourize restores the

@@ -402,9 +402,8 @@ namespace Talretro.FoAP {
                 // puts the copy at x 254.
                 r.anchoredPosition = rr.anchoredPosition + new Vector2(rr.rect.width + 4, 0);
             }
-            Transform tabParent = g.m_recipeDecription.transform.parent;
 
-            panel = Go("FoapCustomizePanel", tabParent);
+            panel = Go("FoapCustomizePanel", g.m_recipeDecription.transform.parent);
             // taken out of the crafting panel's own layout, Fit places it
             panel.AddComponent<LayoutElement>().ignoreLayout = true;
             Image img = panel.AddComponent<Image>();
