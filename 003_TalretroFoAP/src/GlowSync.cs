@@ -87,14 +87,14 @@ namespace Talretro.FoAP
 
             // Hand slots pass their hand so a fist effect can follow it; back slots pass null and
             // never get one.
-            One(zdo, KeyR, RInst, RHash, RQ, vis.m_rightHand, ref appliedR);
-            One(zdo, KeyL, LInst, LHash, LQ, vis.m_leftHand, ref appliedL);
-            One(zdo, KeyRB, RBInst, RBHash, RBQ, null, ref appliedRB);
-            One(zdo, KeyLB, LBInst, LBHash, LBQ, null, ref appliedLB);
+            ApplySlot(zdo, KeyR, RInst, RHash, RQ, vis.m_rightHand, ref appliedR);
+            ApplySlot(zdo, KeyL, LInst, LHash, LQ, vis.m_leftHand, ref appliedL);
+            ApplySlot(zdo, KeyRB, RBInst, RBHash, RBQ, null, ref appliedRB);
+            ApplySlot(zdo, KeyLB, LBInst, LBHash, LBQ, null, ref appliedLB);
 
         }
 
-        private void One(ZDO zdo, string key, FieldInfo instF, FieldInfo hashF, FieldInfo qF, Transform hand, ref string applied)
+        private void ApplySlot(ZDO zdo, string key, FieldInfo instF, FieldInfo hashF, FieldInfo qF, Transform hand, ref string applied)
         {
             GameObject inst = instF.GetValue(vis) as GameObject;
             // An empty slot clears the stamp, so whatever instance shows next is applied afresh.

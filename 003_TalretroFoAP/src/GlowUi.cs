@@ -535,11 +535,11 @@ namespace Talretro.FoAP {
                 string[] axisNames = new string[] { "Along", "Side", "Up" };
                 for (int a = 0; a < 3; a++) {
                     int k = a;
-                    GameObject fr2 = Row(body.transform, 24f, 4f);
-                    Label(fr2.transform, axisNames[a], 14f, TextAlignmentOptions.Left, 24f, 54f);
-                    fineMinus.Add(GBtn(fr2.transform, "-", 36f, 24f, () => Fine(k, -1)));
-                    fineText.Add(Label(fr2.transform, "", 14f, TextAlignmentOptions.Center, 24f, 76f));
-                    finePlus.Add(GBtn(fr2.transform, "+", 36f, 24f, () => Fine(k, 1)));
+                    GameObject fineRow = Row(body.transform, 24f, 4f);
+                    Label(fineRow.transform, axisNames[a], 14f, TextAlignmentOptions.Left, 24f, 54f);
+                    fineMinus.Add(GBtn(fineRow.transform, "-", 36f, 24f, () => Fine(k, -1)));
+                    fineText.Add(Label(fineRow.transform, "", 14f, TextAlignmentOptions.Center, 24f, 76f));
+                    finePlus.Add(GBtn(fineRow.transform, "+", 36f, 24f, () => Fine(k, 1)));
                 }
             }
             resetB = GBtn(Row(body.transform, 26f, 4f).transform, "Reset to standard",

@@ -38,10 +38,10 @@ namespace Talretro.FoAP
                 }
                 catch (Exception) { }
             }
-            Tick2();
+            UpdatePanel();
         }
 
-        void Tick2()
+        void UpdatePanel()
         {
             // The customize state is kept in step every frame while the inventory is open, not
             // only when the game refreshes the panel.
