@@ -751,7 +751,7 @@ namespace Talretro.FoAP {
                 if (i >= GlowRules.PresetsOpen(pr)) return;
                 Color32 c = GlowRules.PresetColours[i];
                 s.HasColour = true;
-                s.R = c.r; s.G = c.g; s.B = c.b   ;
+                s.R = c.r; s.G = c.g; s.B = c.b;
             }
             Commit(s);
         }
@@ -772,7 +772,7 @@ namespace Talretro.FoAP {
             GlowSettings s = GlowStore.Load(it);
             Color32 c = Shaded();
             s.HasColour = true;
-            s.R = c.r; s.G = c.g; s.B = c.b   ;
+            s.R = c.r; s.G = c.g; s.B = c.b;
             Commit(s);
         }
 
@@ -804,7 +804,7 @@ namespace Talretro.FoAP {
             if (!GlowRules.SizeOpen(pr)) return;
             GlowSettings s = GlowStore.Load(it);
             // 0.25 is the smallest size. A size of 0 or less in the saved settings counts as 1.
-            float nv = (float)Math.Round(Mathf.Clamp(v, 0.25f, GlowRules.SizeCap(pr)) * 20f) / 20f;
+            float nv = (float)Math.Round(Mathf.Clamp(v, GlowSettings.SizeMin, GlowRules.SizeCap(pr)) * 20f) / 20f;
             if (Math.Abs(nv - (s.Size <= 0 ? 1f : s.Size)) < 0.001f) return;
             s.Size = nv;
             Commit(s);
@@ -940,7 +940,7 @@ namespace Talretro.FoAP {
             strengthSl.interactable = strOpen;
             float maxSize = GlowRules.SizeCap(pr);
             bool sizeOpen = GlowRules.SizeOpen(pr);
-            sizeSl.minValue = 0.25f;
+            sizeSl.minValue = GlowSettings.SizeMin;
             // In the same way, the size range keeps at least 0.05 above 0.25.
             sizeSl.maxValue = Math.Max(maxSize, 0.3f);
             sizeSl.SetValueWithoutNotify(s.Size <= 0 ? 1f : s.Size);
