@@ -39,10 +39,10 @@ namespace Talretro.FoAP
         {
             // Rounding applies only when RoundStats is on. Otherwise the value passes through
             // unchanged.
-            return Cfg.RoundStats.Value ? Half(v) : v;
+            return Cfg.RoundStats.Value ? Round(v) : v;
         }
 
-        static float Half(float v)
+        static float Round(float v)
         {
             // Rounds away from zero, so 2.5 becomes 3 rather than the banker's 2.
             return (float)Math.Round(v, MidpointRounding.AwayFromZero);
@@ -60,17 +60,17 @@ namespace Talretro.FoAP
         {
             // Each damage type is rounded on its own, so the rounded total can differ from the
             // rounded sum.
-            d.m_damage   = Half(d.m_damage);
-            d.m_blunt    = Half(d.m_blunt);
-            d.m_slash    = Half(d.m_slash);
-            d.m_pierce   = Half(d.m_pierce);
-            d.m_chop     = Half(d.m_chop);
-            d.m_pickaxe  = Half(d.m_pickaxe);
-            d.m_fire     = Half(d.m_fire);
-            d.m_frost    = Half(d.m_frost);
-            d.m_lightning = Half(d.m_lightning);
-            d.m_poison   = Half(d.m_poison);
-            d.m_spirit   = Half(d.m_spirit);
+            d.m_damage   = Round(d.m_damage);
+            d.m_blunt    = Round(d.m_blunt);
+            d.m_slash    = Round(d.m_slash);
+            d.m_pierce   = Round(d.m_pierce);
+            d.m_chop     = Round(d.m_chop);
+            d.m_pickaxe  = Round(d.m_pickaxe);
+            d.m_fire     = Round(d.m_fire);
+            d.m_frost    = Round(d.m_frost);
+            d.m_lightning = Round(d.m_lightning);
+            d.m_poison   = Round(d.m_poison);
+            d.m_spirit   = Round(d.m_spirit);
         }
 
         /// <summary>
