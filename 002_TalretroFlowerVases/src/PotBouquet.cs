@@ -305,8 +305,8 @@ namespace Talretro.FlowerVases
 
             // The smaller horizontal extent keeps the circle inside the mouth; MouthRadius is a
             // percentage.
-            var diameter = Mathf.Min(_pot.extents.x, _pot.extents.z) * Cfg.MouthRadius.Value / 100f;
-            var ringDiam = diameter * look.Spread / 100f;
+            var mouthRadius = Mathf.Min(_pot.extents.x, _pot.extents.z) * Cfg.MouthRadius.Value / 100f;
+            var ringRadius = mouthRadius * look.Spread / 100f;
             var boundary = _pot.max.y - Cfg.Depth.Value;
             var center = new Vector3(_pot.center.x, boundary, _pot.center.z);
 
@@ -341,7 +341,7 @@ namespace Talretro.FlowerVases
                     // Evenly spread over the mouth on a spiral.
                     dir = spin + i * GoldenAngle;
                     // The square root gives each stem an equal area. For 4 stems the radii are
-                    // 0.35, 0.61, 0.79 and 0.94 of ringDiam; a single stem sits in the middle.
+                    // 0.35, 0.61, 0.79 and 0.94 of ringRadius; a single stem sits in the middle.
                     radius = shown == 1 ? 0.0 : Math.Sqrt((i + 0.5) / shown);
                 }
                 else
@@ -356,7 +356,7 @@ namespace Talretro.FlowerVases
                     radius = shown == 1 ? 0.0 : Math.Sqrt(rnd.NextDouble());
                 }
 
-                var rr = (float)radius * ringDiam;
+                var rr = (float)radius * ringRadius;
 
                 var cos = (float)Math.Cos(dir);
                 var sin = (float)Math.Sin(dir);
@@ -364,7 +364,7 @@ namespace Talretro.FlowerVases
                 var pos3 = center + new Vector3(rr * cos, all[kinds[k].Flower].HeightOffset.Value + kinds[k].Cm / 100f, rr * sin);
 
                 // Stems further from the middle lean further outwards.
-                var outward = ringDiam > 0.0001f ? Mathf.Clamp01(rr / ringDiam) : 0f;
+                var outward = ringRadius > 0.0001f ? Mathf.Clamp01(rr / ringRadius) : 0f;
                 // Lean goes from 35% of look.Lean at the middle to all of it at the rim.
                 var lean = look.Lean * (0.35f + 0.65f * outward);
                 var radial = new Vector3(cos, 0f, sin);
@@ -386,14 +386,14 @@ namespace Talretro.FlowerVases
                 stem.transform.SetParent(_root.transform, false);
                 stem.transform.localPosition = pos3;
                 stem.transform.localRotation = zr;
-                var projectile = UnityEngine.Object.Instantiate(tmpls[k].Pick(i), stem.transform, false);
-                projectile.name = all[kinds[k].Flower].Key;
-                projectile.SetActive(true);
-                projectile.transform.localPosition = Vector3.zero;
-                projectile.transform.localRotation = Quaternion.Euler(all[kinds[k].Flower].ExtraPitch.Value, 0f, 0f);
-                projectile.transform.localScale = Vector3.one * yr;
+                var model = UnityEngine.Object.Instantiate(tmpls[k].Pick(i), stem.transform, false);
+                model.name = all[kinds[k].Flower].Key;
+                model.SetActive(true);
+                model.transform.localPosition = Vector3.zero;
+                model.transform.localRotation = Quaternion.Euler(all[kinds[k].Flower].ExtraPitch.Value, 0f, 0f);
+                model.transform.localScale = Vector3.one * yr;
                 // Meshes made for the stem are added to _meshes so ClearMeshes frees them.
-                StemMesh.Apply(projectile, stem.transform, transform, _pot, diameter * Cfg.ClipRadius.Value / 100f,
+                StemMesh.Apply(model, stem.transform, transform, _pot, mouthRadius * Cfg.ClipRadius.Value / 100f,
                     Cfg.ClipMouth.Value,
                     all[kinds[k].Flower].StalkLen.Value,
                     all[kinds[k].Flower].StalkZone.Value,
