@@ -122,10 +122,10 @@ namespace Talretro.FlowerVases
                     {
                         // Example: left 5, weights 3 and 1 (tw 4) give floor(3.75)=3 and
                         // floor(1.25)=1. That moves 4 and leaves 1 for the next round.
-                        int emigr = (int)Math.Floor(left * weight[i] / tw);
-                        emigr = Math.Min(emigr, desired[i] - give[i]);
-                        give[i] += emigr;
-                        moved += emigr;
+                        int share = (int)Math.Floor(left * weight[i] / tw);
+                        share = Math.Min(share, desired[i] - give[i]);
+                        give[i] += share;
+                        moved += share;
                     }
                 }
 
