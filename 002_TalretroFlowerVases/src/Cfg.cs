@@ -58,7 +58,7 @@ namespace Talretro.FlowerVases {
         /// <summary>Numbers of each look: max small, medium, large, stems per item, spread %, lean deg,
         /// random tilt deg, base height m, height variation %, size variation %.</summary>
         public static float[] PresetTable(string name) {
-            // Every row has ten numbers in the column order of the summary above, and P takes them
+            // Every row has ten numbers in the column order of the summary above, and SetSliders takes them
             // in the same order. The one float literal makes the array a float[]. The whole-number
             // columns are cast back with (int), so they must stay whole. Example: Wild allows up
             // to 6 stems in a small pot, 10 in a medium one and 15 in a large one, one stem per 4
@@ -364,7 +364,7 @@ namespace Talretro.FlowerVases {
             // changed value.
             _applying = true;
             try {
-                P((int)t[0], (int)t[1], (int)t[2], (int)t[3], t[4], t[5], t[6], t[7], t[8], t[9]);
+                SetSliders((int)t[0], (int)t[1], (int)t[2], (int)t[3], t[4], t[5], t[6], t[7], t[8], t[9]);
             } finally { _applying = false; Version++; }
         }
 
@@ -373,7 +373,7 @@ namespace Talretro.FlowerVases {
         /// through the entries, so each write is clamped to that entry's range and raises Version
         /// on its own.
         /// </summary>
-        static void P(int small, int medium, int large, int perStem, float spread, float lean, float tilt,
+        static void SetSliders(int small, int medium, int large, int perStem, float spread, float lean, float tilt,
             float height, float hvar, float svar) {
             MaxSmall.Value = small; MaxMedium.Value = medium; MaxLarge.Value = large; ItemsPerStem.Value = perStem;
             Spread.Value = spread; Lean.Value = lean; RandomTilt.Value = tilt;
