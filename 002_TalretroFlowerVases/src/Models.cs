@@ -429,10 +429,10 @@ namespace Talretro.FlowerVases
             {
                 // Reading Renderer.materials gives this renderer its own material copies. Changes
                 // to them leave other users of the shared materials untouched.
-                Material[] glob = work ? r.materials : r.sharedMaterials;
-                for (int j = 0; j < glob.Length; j++)
+                Material[] mats = work ? r.materials : r.sharedMaterials;
+                for (int j = 0; j < mats.Length; j++)
                 {
-                    Material mat = glob[j];
+                    Material mat = mats[j];
                     if (mat == null || mat.shader == null) { continue; }
                     Shader sh = mat.shader;
                     System.Text.StringBuilder log = new System.Text.StringBuilder();
@@ -478,7 +478,7 @@ namespace Talretro.FlowerVases
                     }
                 }
                 // The copies holding the changes are written back to the renderer.
-                if (work) { r.materials = glob; }
+                if (work) { r.materials = mats; }
             }
         }
 
@@ -674,16 +674,16 @@ namespace Talretro.FlowerVases
                     int[] t = src.GetTriangles(s);
                     for (int i = 0; i + 2 < t.Length; i += 3)
                     {
-                        int a = t[i], bq = t[i + 1], c = t[i + 2];
-                        Vector2 avgUv = (uvs[a] + uvs[bq] + uvs[c]) / 3f;
+                        int a = t[i], b = t[i + 1], c = t[i + 2];
+                        Vector2 avgUv = (uvs[a] + uvs[b] + uvs[c]) / 3f;
                         bool petal = IsBloom(mask, avgUv);
                         total++;
-                        Vector3 ctr = (verts[a] + verts[bq] + verts[c]) / 3f; // triangle centre
+                        Vector3 ctr = (verts[a] + verts[b] + verts[c]) / 3f; // triangle centre
                         if (petal) { hit++; }
                         // Each triangle gets three vertices of its own, even when it is not
                         // scaled, so a scaled petal does not drag its neighbours. The mesh ends
                         // with three vertices per triangle.
-                        int[] set = { a, bq, c };
+                        int[] set = { a, b, c };
                         for (int j = 0; j < 3; j++)
                         {
                             int q = set[j];
