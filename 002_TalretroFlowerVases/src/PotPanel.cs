@@ -118,9 +118,9 @@ namespace Talretro.FlowerVases
             if (grid.Count == 0) return;
 
             // The root is anchored at the panel's top-left with zero offset, so a child's
-            // anchoredPosition is panel-local minus (xMin, yMax). This is why ox and c are
+            // anchoredPosition is panel-local minus (xMin, yMax). This is why ox and panelTop are
             // subtracted from every position.
-            float c = panel.rect.yMax;   // the panel's top edge, subtracted to get positions from the top-left
+            float panelTop = panel.rect.yMax;   // the panel's top edge, subtracted to get positions from the top-left
             float ox = panel.rect.xMin;
 
             const float rowH = 26, gap = 6, nameW = 150;
@@ -163,7 +163,7 @@ namespace Talretro.FlowerVases
 
                 var s = PotSettings.GetSlot(_cont, it.m_gridPos.x, it.m_gridPos.y);
 
-                float rowY = r.center.y - c + ay;   // each of the buttons will have its top edge at this spot
+                float rowY = r.center.y - panelTop + ay;   // each of the buttons will have its top edge at this spot
                 int gx = it.m_gridPos.x, gy = it.m_gridPos.y;
 
                 // options for model selector (left of the item), hidden when only one model exists
@@ -231,7 +231,7 @@ namespace Talretro.FlowerVases
             }
 
             // overall panel: the global buttons for look, mix and pattern
-            float px = top - 8 - c + ay;                              // under everything in the pot
+            float globalY = top - 8 - panelTop + ay;                  // under everything in the pot
             _look.gameObject.SetActive(any);
             _mix.gameObject.SetActive(totalBouquets > 1);
             // pattern only means something in an interleaved mix, and only with more than one stem
@@ -256,7 +256,7 @@ namespace Talretro.FlowerVases
                 float groupStart = gridCenter - (totalBouquets <= 1 ? nameW / 2 : interleaved ? gap + 1.5f * nameW : nameW + gap / 2);
 
                 // the same size as the item rows
-                Place(_look, new Vector2(groupStart, px), nameW, rowH);
+                Place(_look, new Vector2(groupStart, globalY), nameW, rowH);
                 SetText(_look, "Look: " + lookNow);
                 // Any mode other than "Grouped by kind" shows as "Mixed".
                 string mixCur = mixNow == "Grouped by kind" ? "Grouped" : "Mixed";
@@ -266,12 +266,12 @@ namespace Talretro.FlowerVases
                 {
                     PotSettings.SetMix(_cont, idx == 0 ? "Interleaved" : "Grouped by kind");
                 }));
-                Place(_mix, new Vector2(groupStart + nameW + gap, px), nameW, rowH);
+                Place(_mix, new Vector2(groupStart + nameW + gap, globalY), nameW, rowH);
                 string patCur = PotSettings.GetPattern(_cont);
                 _pat.onClick.RemoveAllListeners();
                 _pat.onClick.AddListener(() => Choose(_pat, PotSettings.Patterns, patCur, true,
                     idx => PotSettings.SetPattern(_cont, PotSettings.Patterns[idx])));
-                Place(_pat, new Vector2(groupStart + 2 * (nameW + gap), px), nameW, rowH);
+                Place(_pat, new Vector2(groupStart + 2 * (nameW + gap), globalY), nameW, rowH);
                 SetText(_pat, "Pattern: " + patCur);
                 SetText(_mix, "Mix: " + mixCur);
             }
