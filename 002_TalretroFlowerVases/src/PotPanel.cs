@@ -127,16 +127,16 @@ namespace Talretro.FlowerVases
             var flowers = Cfg.Flowers;
             var all = inv.GetAllItems();
             // classify once each
-            int totalBouquets = 0;
+            int flowerStacks = 0;
             var mine = new List<KeyValuePair<ItemDrop.ItemData, int>>();   // item, its flower index
             foreach (var it in all)
             {
                 var nm = it.m_dropPrefab != null ? it.m_dropPrefab.name : null;
                 if (nm == null) continue;
                 for (int i = 0; i < flowers.Length; i++)
-                    if (flowers[i].Enabled.Value && flowers[i].Matches(nm)) { mine.Add(new KeyValuePair<ItemDrop.ItemData, int>(it, i)); totalBouquets++; break; }
+                    if (flowers[i].Enabled.Value && flowers[i].Matches(nm)) { mine.Add(new KeyValuePair<ItemDrop.ItemData, int>(it, i)); flowerStacks++; break; }
             }
-            bool any = totalBouquets > 0;
+            bool any = flowerStacks > 0;
             int rows = mine.Count;
 
             while (_model.Count < rows) _model.Add(Make("FV_Model" + _model.Count));
@@ -233,13 +233,13 @@ namespace Talretro.FlowerVases
             // overall panel: the global buttons for look, mix and pattern
             float globalY = top - 8 - panelTop + ay;                  // under everything in the pot
             _look.gameObject.SetActive(any);
-            _mix.gameObject.SetActive(totalBouquets > 1);
+            _mix.gameObject.SetActive(flowerStacks > 1);
             // pattern only means something in an interleaved mix, and only with more than one stem
             string mixNow = PotSettings.GetMix(_cont);
             // An empty per-pot mix means the pot uses the configured mode.
             if (mixNow.Length == 0) mixNow = Cfg.MixMode.Value;
             bool interleaved = mixNow != "Grouped by kind";
-            _pat.gameObject.SetActive(totalBouquets > 1 && interleaved);
+            _pat.gameObject.SetActive(flowerStacks > 1 && interleaved);
             if (any)
             {
                 float gridCenter = (gridLeft + gridRight) / 2 - ox + ax;   // centred over the grid
@@ -253,7 +253,7 @@ namespace Talretro.FlowerVases
                     PotSettings.SetPreset(_cont, idx == 0 ? "" : lookLabels[idx]);
                 }));
                 // one, two or three boxes (look, mix, pattern) are centred over the grid:
-                float groupStart = gridCenter - (totalBouquets <= 1 ? nameW / 2 : interleaved ? gap + 1.5f * nameW : nameW + gap / 2);
+                float groupStart = gridCenter - (flowerStacks <= 1 ? nameW / 2 : interleaved ? gap + 1.5f * nameW : nameW + gap / 2);
 
                 // the same size as the item rows
                 Place(_look, new Vector2(groupStart, globalY), nameW, rowH);
