@@ -182,7 +182,7 @@ namespace Talretro.FlowerVases
                         var q = PotSettings.GetSlot(_cont, gx, gy);
                         // Picking the configured default stores null, so the slot keeps following
                         // the global choice instead of pinning a copy of it.
-                        q.Model = fd.Choice != null && fd.Choice.Value == mLabels[idx] ? (string)null : mLabels[idx];
+                        q.Model = fd.Choice != null && fd.Choice.Value == mLabels[idx] ? null : mLabels[idx];
                         PotSettings.SetSlot(_cont, gx, gy, q);
                     }));
                     Place(mdl, new Vector2((r.xMin - gap) - (2 * rowH + 8) - nameW - ox + ax + 0, rowY + rowH / 2), nameW, rowH);
@@ -400,13 +400,13 @@ namespace Talretro.FlowerVases
             var go = UnityEngine.Object.Instantiate(_gui.m_takeAllButton.gameObject, transform, false);
             go.name = name;
             // drop vanilla behaviour, keeping one Button and its colour states
-            foreach (var bha in go.GetComponents<MonoBehaviour>())
+            foreach (var mb in go.GetComponents<MonoBehaviour>())
             {
-                var tn = bha.GetType().Name;
-                if (bha is Button || bha is Image || bha is Selectable || tn == "ButtonSfx") continue;
+                var tn = mb.GetType().Name;
+                if (mb is Button || mb is Image || mb is Selectable || tn == "ButtonSfx") continue;
                 // DestroyImmediate, not Destroy, so the GetComponent calls below already see only
                 // the kept components.
-                UnityEngine.Object.DestroyImmediate(bha);
+                UnityEngine.Object.DestroyImmediate(mb);
             }
             var eb = go.GetComponent<Button>();
             var img = go.GetComponent<Image>();
