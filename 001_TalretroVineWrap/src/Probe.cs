@@ -550,8 +550,8 @@ namespace Talretro.VineWrap
             Vector3 growAxis = growsUp ? cellUp : cellZ;
             // These ranges match the sampling grid further down: -0.4 to 2 along up, -1.27 to 1.27
             // along forward.
-            float growMin = growsUp ? -0.4f : -1.27f;
-            float growMax = growsUp ? 2f : 1.27f;
+            float growMin = growsUp ? WrapPolicy.BodyYLow : -WrapPolicy.BodyZHalf;
+            float growMax = growsUp ? WrapPolicy.BodyYHigh : WrapPolicy.BodyZHalf;
             float[] lines = Cfg.SlideAlongEdge.Value ? WrapPolicy.RunLines : OneLine; // run lines across the width
             float run = 0f;
             float bestRun = 0f;
@@ -615,8 +615,8 @@ namespace Talretro.VineWrap
             for (int a = 0; a < 3; a++)
                 for (int b = 0; b < 3; b++)
                 {
-                    bool ok = Sample(r.Pos + cellUp * WrapPolicy.SampleAt(-0.4f, 2f, qs[a], scale.y)
-                        + cellZ * WrapPolicy.SampleAt(-1.27f, 1.27f, qs[b], scale.z), sn, lift, pieceMask, r) == SOk;
+                    bool ok = Sample(r.Pos + cellUp * WrapPolicy.SampleAt(WrapPolicy.BodyYLow, WrapPolicy.BodyYHigh, qs[a], scale.y)
+                        + cellZ * WrapPolicy.SampleAt(-WrapPolicy.BodyZHalf, WrapPolicy.BodyZHalf, qs[b], scale.z), sn, lift, pieceMask, r) == SOk;
                     if (ok) hits++;
                     if (a == 1 && b == 1) midDown = ok;
                 }
@@ -788,7 +788,7 @@ namespace Talretro.VineWrap
         private static readonly Collider[] s_cols = new Collider[128];
         private static int s_terrainMask = -1;
         private static readonly Dictionary<long, float> s_retry = new Dictionary<long, float>();
-        private static float s_cos = 0.866f;
+        private static float s_cos = NormalCos;
         private static readonly float[] OneLine = { 0.5f };
         private static readonly Dictionary<long, float> s_seen = new Dictionary<long, float>();
     }
