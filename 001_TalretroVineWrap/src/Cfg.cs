@@ -415,12 +415,12 @@ namespace Talretro.VineWrap
                 "Pieces and the ground still block.");
             DrapeChance = Adm(c, "8 - Drape and lead vines", "DrapeChance", 0.3f,
                 "Character Custom: chance per try that a drape (Under or hanging) is " +
-                "attempted. Presets set their own.", R(0, 1));
+                "attempted. Presets set their own.", R(0, GrowthPolicy.MaxDrapeChance));
             // The int literal 2 makes this a ConfigEntry<int>, which matches the
             // AcceptableValueRange<int> next to it. Writing 2f would break both.
             DrapeLength = Adm(c, "8 - Drape and lead vines", "DrapeLength", 2,
                 "Character Custom: how many cells may hang below an edge. Presets set their " +
-                "own.", new AcceptableValueRange<int>(0, 8));
+                "own.", new AcceptableValueRange<int>(0, GrowthPolicy.MaxDrapeLength));
             HangTaper = Adm(c, "8 - Drape and lead vines", "HangTaper", 0.08f,
                 "Each hanging cell is this much smaller than the one above it (0.08 = 8 %).",
                 R(0, 0.5f));
@@ -433,10 +433,10 @@ namespace Talretro.VineWrap
                 "vine started) for up to the lead length, also round corners.");
             LeadChance = Adm(c, "8 - Drape and lead vines", "LeadChance", 0.15f,
                 "Character Custom: chance that a new sideways cell starts a lead run. Presets " +
-                "set their own.", R(0, 0.8f));
+                "set their own.", R(0, GrowthPolicy.MaxLeadChance));
             LeadSteps = Adm(c, "8 - Drape and lead vines", "LeadSteps", 4,
                 "Character Custom: how many cells a lead run may push before it may stop. " +
-                "Presets set their own.", new AcceptableValueRange<int>(0, 16));
+                "Presets set their own.", new AcceptableValueRange<int>(0, GrowthPolicy.MaxLeadSteps));
             LeadAgeBonus = Adm(c, "8 - Drape and lead vines", "LeadAgeBonus", 1f,
                 "Lead length grows with age: x(1 + age relax * this). 1 = a fully aged vine " +
                 "pushes twice as far.", R(0, 3));
