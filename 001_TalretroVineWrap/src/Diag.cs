@@ -27,7 +27,7 @@ namespace Talretro.VineWrap
             }
             try
             {
-                var n = ((UnityEngine.Object)v).name;
+                var n = v.name;
                 // Instance names carry a suffix after '(' (Unity adds "(Clone)"). Cutting there
                 // makes every copy share its prefab's entry; a name that starts with '(' stays
                 // whole.

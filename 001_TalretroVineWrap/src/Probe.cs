@@ -53,12 +53,12 @@ namespace Talretro.VineWrap
             long born = z.GetLong(ZDOVars.s_plantTime, 0L);
             // Ticks are 100 ns, so 3600 s old with an 1800 s day gives 2 days. A missing stamp
             // gives -1.
-            float plant = born > 0 ? (float)((double)(now - born) / 1e7 / dayLen) : -1f;
+            float plant = born > 0 ? (float)((now - born) / 1e7 / dayLen) : -1f;
             float lineage = -1f;
             if (Cfg.LineageAge.Value)
             {
                 long l = z.GetLong("talretro_vw_born", 0L);
-                if (l > 0) lineage = (float)((double)(now - l) / 1e7 / dayLen);
+                if (l > 0) lineage = (float)((now - l) / 1e7 / dayLen);
             }
             return WrapPolicy.SpeedUp(GrowthPolicy.PickAge(plant, lineage, Cfg.LineageAge.Value), Cfg.AgeSpeed.Value);
         }
@@ -639,13 +639,13 @@ namespace Talretro.VineWrap
         // What would block the posed cell: the first piece, or another vine within the crowding factor.
         internal static string BlockedBy(Vine v, ProbeResult r)
         {
-            Collider bc = FBlock.GetValue(v) as BoxCollider;
+            BoxCollider bc = FBlock.GetValue(v) as BoxCollider;
             if (bc == null) return null;
             int solid = (int)FSolid.GetValue(null);
             // The box collider's local centre is scaled and turned with the pose so the test box
             // matches where the grown cell would sit.
-            Vector3 boxCenter = r.Pos + r.Rot * Vector3.Scale(((BoxCollider)bc).center, r.Scale);
-            Vector3 boxHalf = Vector3.Scale(((BoxCollider)bc).size / 2f, r.Scale);
+            Vector3 boxCenter = r.Pos + r.Rot * Vector3.Scale(bc.center, r.Scale);
+            Vector3 boxHalf = Vector3.Scale(bc.size / 2f, r.Scale);
             float factor = WrapPolicy.VineBoxFactor(r.Crowding);
 
             bool sawVine = false;
