@@ -183,13 +183,13 @@ namespace Talretro.VineWrap
             // Nearest solid face to either side of the cell; terrain counts as solid.
             Vector3 cellPos = v.transform.position;
             int solidPiece = pieceMask | TerrainMask;
-            RaycastHit tl;
-            bool back1 = Nearest(cellPos, v.transform.right, FaceReach, solidPiece, out tl);
-            RaycastHit tl2;
-            if (Nearest(cellPos, -v.transform.right, FaceReach, solidPiece, out tl2))
-                if (!back1 || tl2.distance < tl.distance) { tl = tl2; back1 = true; }
-            if (!back1 || IsTerrain(tl.collider)) return null; // no wall, or terrain (level ground)
-            Vector3 normal = tl.normal;
+            RaycastHit faceHit;
+            bool haveFace = Nearest(cellPos, v.transform.right, FaceReach, solidPiece, out faceHit);
+            RaycastHit otherHit;
+            if (Nearest(cellPos, -v.transform.right, FaceReach, solidPiece, out otherHit))
+                if (!haveFace || otherHit.distance < faceHit.distance) { faceHit = otherHit; haveFace = true; }
+            if (!haveFace || IsTerrain(faceHit.collider)) return null; // no wall, or terrain (level ground)
+            Vector3 normal = faceHit.normal;
 
             if (offsetArg.sqrMagnitude < 1e-6f) return null; // no direction, no step
             Vector3 unit = Unit(offsetArg);
@@ -200,14 +200,14 @@ namespace Talretro.VineWrap
             if (unitWorld.sqrMagnitude < 1e-6f) return null;
             Vector3 stepDir = unitWorld.normalized;
 
-            Piece facePiece = tl.collider.GetComponentInParent<Piece>();
+            Piece facePiece = faceHit.collider.GetComponentInParent<Piece>();
             ProbeResult r = new ProbeResult
             {
                 CellPos = cellPos,
-                Face = tl.point,
+                Face = faceHit.point,
                 Neighbour = cellPos + stepDir * size,
                 Until = Time.time + Cfg.ShowSeconds.Value,
-                FacePiece = facePiece != null ? facePiece.name : tl.collider.gameObject.name,
+                FacePiece = facePiece != null ? facePiece.name : faceHit.collider.gameObject.name,
                 StepUnit = unit
             };
             r.Quiet = Seen(cellPos, stepDir); // repeats within 30 s stay quiet
@@ -237,11 +237,11 @@ namespace Talretro.VineWrap
 
             // Start one cell past the face point and 0.2 m behind the face, then cast back against
             // the step to find the side face around the corner.
-            r.SearchStart = tl.point + stepDir * size - normal * 0.2f;
+            r.SearchStart = faceHit.point + stepDir * size - normal * 0.2f;
             RaycastHit sideHit;
             bool have = Nearest(r.SearchStart, -stepDir, size, solidPiece, out sideHit);
             if (!have && (K.RoofSearch || Cfg.RoofEdgeSearch.Value) && Guard.On("roof"))
-                have = RoofSearch(tl.point, stepDir, normal, size, solidPiece, out sideHit);
+                have = RoofSearch(faceHit.point, stepDir, normal, size, solidPiece, out sideHit);
             if (!have)
             {
                 r.Verdict = "no side face found (end of piece or open air)";
@@ -256,8 +256,8 @@ namespace Talretro.VineWrap
             Piece sidePiece = side.GetComponentInParent<Piece>();
             r.Piece = (sidePiece != null ? sidePiece.name : side.gameObject.name);
             r.SidePiece = sidePiece;
-            Vector3 so = OrientedSize(side);
-            r.Size = so;
+            Vector3 sideSize = OrientedSize(side);
+            r.Size = sideSize;
             if (IsTerrain(side)) { r.Verdict = "skip: side hit is the ground"; Finish(r); return r; }
 
             r.Dir = WrapPolicy.Classify(sideHit.normal.y, Cfg.UnderAngle.Value);
@@ -283,7 +283,7 @@ namespace Talretro.VineWrap
             // configured directions.
             r.Drape = allowUnder && r.Dir == WrapDir.Under && (Cfg.Directions.Value & WrapDir.Under) == 0;
             // The first refusal wins; every later check runs only while skip is still empty.
-            string skip = WrapPolicy.Refusal(directions, r.Dir, so.x, so.y, so.z, r.MaxMid);
+            string skip = WrapPolicy.Refusal(directions, r.Dir, sideSize.x, sideSize.y, sideSize.z, r.MaxMid);
             if (skip.Length == 0 && !WrapPolicy.NameMatches(Cfg.Plants.Value, v.name, true))
                 skip = "this vine is not in the Plants list";
             if (skip.Length == 0 && !WrapPolicy.NameMatches(Cfg.PieceAllow.Value, r.Piece, true))
@@ -314,20 +314,20 @@ namespace Talretro.VineWrap
                 r.Ry = Mathf.RoundToInt(realPos.y);
                 r.Rz = Mathf.RoundToInt(realPos.z);
                 // Seam method from the piece's middle edge; both rolls are always consumed.
-                float mw = WrapPolicy.MidEdge(so.x, so.y, so.z);
+                float mw = WrapPolicy.MidEdge(sideSize.x, sideSize.y, sideSize.z);
                 WrapStyle style = WrapPolicy.StyleFor(mw, Cfg.CornerMinEdge.Value, Cfg.Style.Value, Cfg.ThickStyle.Value);
                 SeamMethod pick = WrapPolicy.PickMethod(style, Cfg.Method.Value, mw, Cfg.CornerMinEdge.Value,
                     Cfg.MixShare.Value, Roll(r, 2), Roll(r, 3));
                 r.Method = pick;
-                r.Allowed = Pose(r, tl, sideHit, normal, stepDir, cellPos, size, v, pieceMask, pick);
+                r.Allowed = Pose(r, faceHit, sideHit, normal, stepDir, cellPos, size, v, pieceMask, pick);
                 // Refused Mitre: one retry as Hinge, else both reasons.
                 if (!r.Allowed && pick == SeamMethod.Mitre)
                 {
-                    string mitreRoute = r.Verdict;
+                    string mitreVerdict = r.Verdict;
                     r.Method = SeamMethod.Hinge;
-                    r.Allowed = Pose(r, tl, sideHit, normal, stepDir, cellPos, size, v, pieceMask, SeamMethod.Hinge);
+                    r.Allowed = Pose(r, faceHit, sideHit, normal, stepDir, cellPos, size, v, pieceMask, SeamMethod.Hinge);
                     r.Verdict = r.Allowed ? r.Verdict + " (Mitre refused, folded instead)"
-                        : mitreRoute + "; Hinge: " + r.Verdict;
+                        : mitreVerdict + "; Hinge: " + r.Verdict;
                 }
                 r.Verdict += r.AgeNote;
             }
