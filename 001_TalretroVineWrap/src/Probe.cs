@@ -229,18 +229,18 @@ namespace Talretro.VineWrap
             // PretendAge overrides the real age.
             r.AgeDays = Cfg.PretendAgeDays.Value >= 0f ? Cfg.PretendAgeDays.Value : ageDays;
             r.Relax = relax;
-            Tuning K = Tune.Cur;
-            r.MinSurface = WrapPolicy.Loosen(K.MinSurface > 0f ? K.MinSurface : Cfg.MinSurface.Value,
+            Tuning tune = Tune.Cur;
+            r.MinSurface = WrapPolicy.Loosen(tune.MinSurface > 0f ? tune.MinSurface : Cfg.MinSurface.Value,
                 Cfg.AgedMinSurface.Value, r.Relax, false);
             r.MinRun = WrapPolicy.Loosen(Cfg.MinRun.Value, Cfg.AgedMinRun.Value, r.Relax, false);
-            r.Crowding = WrapPolicy.Loosen(K.Crowding, Cfg.AgedCrowding.Value, r.Relax, true);
+            r.Crowding = WrapPolicy.Loosen(tune.Crowding, Cfg.AgedCrowding.Value, r.Relax, true);
 
             // Start one cell past the face point and 0.2 m behind the face, then cast back against
             // the step to find the side face around the corner.
             r.SearchStart = faceHit.point + stepDir * size - normal * 0.2f;
             RaycastHit sideHit;
             bool have = Nearest(r.SearchStart, -stepDir, size, solidPiece, out sideHit);
-            if (!have && (K.RoofSearch || Cfg.RoofEdgeSearch.Value) && Guard.On("roof"))
+            if (!have && (tune.RoofSearch || Cfg.RoofEdgeSearch.Value) && Guard.On("roof"))
                 have = RoofSearch(faceHit.point, stepDir, normal, size, solidPiece, out sideHit);
             if (!have)
             {
@@ -267,7 +267,7 @@ namespace Talretro.VineWrap
                 bool roof = WrapPolicy.NameMatches(Cfg.RoofList.Value, r.Piece, false);
                 if (roof && Guard.On("roof")) // roof pieces: loosen the surface tilt limit
                 {
-                    float tilt = K.RoofTilt > 0f ? K.RoofTilt : Cfg.RoofTilt.Value;
+                    float tilt = tune.RoofTilt > 0f ? tune.RoofTilt : Cfg.RoofTilt.Value;
                     // Min keeps the limit from getting stricter than 30 degrees even if RoofTilt
                     // is set below 30.
                     s_cos = Math.Min(NormalCos, (float)Math.Cos(tilt * Math.PI / 180.0));
@@ -434,12 +434,12 @@ namespace Talretro.VineWrap
             float min = (float)FMinScale.GetValue(v);
             float max = (float)FMaxScale.GetValue(v);
             float roll = Roll(r, 4);
-            Tuning K = Tune.Cur;
-            float spread = K.Variety / 100f;
+            Tuning tune = Tune.Cur;
+            float spread = tune.Variety / 100f;
             // Variety 0 always gives the midpoint of the scale range; an unscaled 1 to 1 range
             // skips the roll.
             float baseScale = min == 1f && max == 1f ? 1f : WrapPolicy.ScaleAt(min, max, 0.5f + (roll - 0.5f) * spread);
-            float jitter = WrapPolicy.SizeJitter(Roll(r, 8), K.Variety) * WrapPolicy.RunSize(WrapPolicy.Hash01(r.Rx, r.Ry, r.Rz, 9), K.Runs);
+            float jitter = WrapPolicy.SizeJitter(Roll(r, 8), tune.Variety) * WrapPolicy.RunSize(WrapPolicy.Hash01(r.Rx, r.Ry, r.Rz, 9), tune.Runs);
             // The final scale always stays within 0.5 to 1.6.
             return Mathf.Clamp(baseScale * jitter, 0.5f, 1.6f);
         }
@@ -465,11 +465,11 @@ namespace Talretro.VineWrap
             Vector3 lineOn = face.point + d * t; // edge line in the face plane
             // Rotation from the face onto the side.
             Quaternion fr = Quaternion.FromToRotation(n, sn);
-            Tuning K = Tune.Cur;
+            Tuning tune = Tune.Cur;
             // Lift keeps the cell's own height above the face and adds the configured, fluff and
             // jittered lifts on top.
             float lift = Vector3.Dot(p - face.point, n) + Cfg.SurfaceLift.Value
-                + WrapPolicy.FluffLift(K.Fluff) + WrapPolicy.LiftJitter(Roll(r, 5), K.Variety);
+                + WrapPolicy.FluffLift(tune.Fluff) + WrapPolicy.LiftJitter(Roll(r, 5), tune.Variety);
             float uniform = PickScale(v0, r); // one scale for the clip and both widths
             r.UniformScale = uniform;
             Vector3 dSide = fr * d; // step direction turned onto the side
@@ -534,7 +534,7 @@ namespace Talretro.VineWrap
                 Vector3 snp = dSide - edge * Vector3.Dot(dSide, edge);
                 if (snp.sqrMagnitude > 1e-4f) dSide = snp.normalized;
             }
-            float twist = WrapPolicy.TwistJitter(Roll(r, 6), K.Variety);
+            float twist = WrapPolicy.TwistJitter(Roll(r, 6), tune.Variety);
             if (Math.Abs(twist) > 0.01f) rot = Quaternion.AngleAxis(twist, sn) * rot;
 
             Vector3 cellUp = rot * Vector3.up;
@@ -589,8 +589,8 @@ namespace Talretro.VineWrap
                 - (method == SeamMethod.HingeScale ? Cfg.ScaleShift.Value : 0f);
             float width;
             float along;
-            float reach = WrapPolicy.ReachMargin(K.Reach) + WrapPolicy.ReachJitter(Roll(r, 10), K.Variety)
-                + WrapPolicy.RunMargin(WrapPolicy.Hash01(r.Rx, r.Ry, r.Rz, 11), K.Runs);
+            float reach = WrapPolicy.ReachMargin(tune.Reach) + WrapPolicy.ReachJitter(Roll(r, 10), tune.Variety)
+                + WrapPolicy.RunMargin(WrapPolicy.Hash01(r.Rx, r.Ry, r.Rz, 11), tune.Runs);
             // The combined margin is never below -0.2.
             WrapPolicy.FitAlong(run, Math.Max(-0.2f, Cfg.WidthMargin.Value + reach),
                 len, across, uniform, Cfg.MinWidthScale.Value, cap, Cfg.Fit.Value == WidthFit.Scale, out width, out along);
