@@ -83,8 +83,8 @@ internal static class Caps
         // A cached box is reused for up to 30 seconds, so a piece that moves or changes shape is
         // re-measured only after that.
         if (s_bounds.TryGetValue(id, out Bounds b)
-            && s_boundsTime.TryGetValue(id, out float age)
-            && Time.time - age < 30f)
+            && s_boundsTime.TryGetValue(id, out float measured)
+            && Time.time - measured < 30f)
             return b;
 
         bool any = false;
