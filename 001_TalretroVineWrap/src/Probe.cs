@@ -497,7 +497,7 @@ namespace Talretro.VineWrap
                     rowSpan = Vector3.Dot(r.Pos + r.Rot * new Vector3(0f, BodyMidY * uniform, 0f) - lineOn, bodyEdge);
                 }
                 int surface = 0, total = 0;
-                bool centreReal = false, centreOut = false;
+                bool centreFace = false, centreSide = false;
                 for (int row = 0; row < sampleRows; row++)
                 {
                     Vector3 cb = lineOn + (row == 0 ? Vector3.zero : bodyEdge * (rowSpan + (row == 1 ? -halfEdge : halfEdge)));
@@ -505,16 +505,16 @@ namespace Talretro.VineWrap
                     // along the turned step onto the side.
                     bool a = Sample(cb - d * 0.15f + n * lift, n, lift, pieceMask, r) == SOk;   // outside
                     bool b = Sample(cb + fr * d * 0.15f + sn * lift, sn, lift, pieceMask, r) == SOk; // inside
-                    if (row == 0) { centreReal = a; centreOut = b; }
+                    if (row == 0) { centreFace = a; centreSide = b; }
                     surface += (a ? 1 : 0) + (b ? 1 : 0);
                     total += 2;
                 }
                 r.Total = total;
                 r.Hits = surface;
-                if (Cfg.SurfaceCheck.Value && !WrapPolicy.MitreOk(centreReal, centreOut, surface, total, r.MinSurface))
+                if (Cfg.SurfaceCheck.Value && !WrapPolicy.MitreOk(centreFace, centreSide, surface, total, r.MinSurface))
                 {
                     r.Verdict = "skip: no real surface on both sides of the edge (" + r.Hits + "/" + r.Total
-                        + (centreReal && centreOut ? "" : ", middle misses") + ")";
+                        + (centreFace && centreSide ? "" : ", middle misses") + ")";
                     return false;
                 }
                 r.Verdict = "WOULD WRAP (" + r.Dir.ToString() + ", Mitre, surface " + r.Hits + "/" + r.Total + ")";
