@@ -49,10 +49,10 @@ internal static class Drape
             Vector3 dir = (tf.rotation * unitLocal).normalized;
 
             int inRun = HangOf(v);
-            int full;
+            int childHang;
             int max = GrowthPolicy.AgedCount(t.DrapeLength, relax, Cfg.DrapeAgeBonus.Value);
             // Besides the yes or no, CanHang gives the run count the new cell will store.
-            if (!GrowthPolicy.CanHang(dir.y, inRun, parentOnFace, max, roll, t.DrapeChance, out full)) return false;
+            if (!GrowthPolicy.CanHang(dir.y, inRun, parentOnFace, max, roll, t.DrapeChance, out childHang)) return false;
 
             bool log = Cfg.LogProbes.Value;
             // This turns the step direction to straight down, applied on top of the parent's
@@ -71,7 +71,7 @@ internal static class Drape
                 Allowed = true,
                 Crowding = t.Crowding,
                 Until = Time.time + Cfg.ShowSeconds.Value,
-                Verdict = "HANG " + full + "/" + max
+                Verdict = "HANG " + childHang + "/" + max
             };
             // The uniform scale is the largest axis of the shrunk scale.
             r.UniformScale = Mathf.Max(r.Scale.x, Mathf.Max(r.Scale.y, r.Scale.z));
@@ -113,13 +113,13 @@ internal static class Drape
             ZDO z = VineData.Zdo(child);
             // Without the stored count the child reads as not hung. SupportPatch then would not
             // hold it up, and the next run would start from 0.
-            if (z != null) z.Set(HangKey, full);
+            if (z != null) z.Set(HangKey, childHang);
 
             // Lineage is only told about a cell that was actually found after growing.
             Lineage.OnGrown(v, child, unitLocal, relax, t);
             Stats.Hangs++;
             if (log)
-                Plugin.Log.LogInfo("HUNG at " + r.Pos.ToString("0.00") + " hang " + full + "/" + max
+                Plugin.Log.LogInfo("HUNG at " + r.Pos.ToString("0.00") + " hang " + childHang + "/" + max
                     + " scale=" + r.Scale.ToString("0.00") + (inRun == 0 ? " (below an edge)" : ""));
             return true;
         }
