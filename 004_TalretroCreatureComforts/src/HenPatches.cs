@@ -50,13 +50,13 @@ namespace Talretro.CreatureComforts
             bool sane = maxUse.Count == 1 && cappedUse.Count == 4 && instantiate.Count == 1;
             // The third GetNrOfInstances call is the one that counts offspring; the loop below
             // checks this.
-            int instantiateUse = sane ? cappedUse[2] : -1;
+            int offspringCountAt = sane ? cappedUse[2] : -1;
             if (sane)
             {
                 sane = false;
                 // Requires an m_offspringPrefab load within the 12 instructions before that call.
                 // Otherwise another count may have moved into third place.
-                for (int n = Math.Max(0, instantiateUse - 12); n < instantiateUse; n++)
+                for (int n = Math.Max(0, offspringCountAt - 12); n < offspringCountAt; n++)
                     if (l[n].LoadsField(offspringField, false)) sane = true;
             }
             if (!sane)
@@ -68,19 +68,19 @@ namespace Talretro.CreatureComforts
             }
             // m_maxCreatures and the third count go through Hens
             int maxAt = maxUse[0];
-            int nestAt = instantiate[0];
+            int instantiateAt = instantiate[0];
             MethodInfo liftCap = AccessTools.Method(typeof(Hens), "MaxCreatures");
-            MethodInfo toomany = AccessTools.Method(typeof(Hens), "CountOffspring");
+            MethodInfo countOffspring = AccessTools.Method(typeof(Hens), "CountOffspring");
             MethodInfo onLaid = AccessTools.Method(typeof(Hens), "OnLaid");
             // The ldfld already has the Procreation instance on the stack. Hens.MaxCreatures must
             // therefore take that one argument and return the field's type.
             l[maxAt].opcode = OpCodes.Call; l[maxAt].operand = liftCap;
             // Only the operand changes, so Hens.CountOffspring must take the same five arguments
             // and return the same type as GetNrOfInstances.
-            l[instantiateUse].opcode = OpCodes.Call; l[instantiateUse].operand = toomany;
+            l[offspringCountAt].opcode = OpCodes.Call; l[offspringCountAt].operand = countOffspring;
             // after the Instantiate: hand the new offspring to Hens.OnLaid
-            l.Insert(nestAt + 1, new CodeInstruction(OpCodes.Ldarg_0));
-            l.Insert(nestAt + 2, new CodeInstruction(OpCodes.Call, onLaid));
+            l.Insert(instantiateAt + 1, new CodeInstruction(OpCodes.Ldarg_0));
+            l.Insert(instantiateAt + 2, new CodeInstruction(OpCodes.Call, onLaid));
             return l;
         }
     }
