@@ -63,10 +63,10 @@ namespace Talretro.CreatureComforts
                 string s = section + "|" + key;
                 string old;
                 if (!_old.TryGetValue(s, out old)) return;
-                string udef;
+                string oldDefault;
                 // An old value equal to the listed one is not carried over, so the entry keeps its
                 // current value.
-                if (ChangedDefaults.TryGetValue(s, out udef) && Same(old, udef)) return;
+                if (ChangedDefaults.TryGetValue(s, out oldDefault) && Same(old, oldDefault)) return;
                 // Converted here so that a value that cannot be read throws to the warning below and is not counted.
                 e.BoxedValue = TomlTypeConverter.ConvertToValue(old, e.SettingType);
                 Migrated++;
