@@ -85,7 +85,7 @@ namespace Talretro.CreatureComforts
                 // tokens earn "[matches]".
                 string[] watch = tokens.Concat(new[] { "hay", "nest" }).ToArray();
                 var pieces = new List<string>();
-                var layers = new List<string>();
+                var breeders = new List<string>();
                 foreach (GameObject g in __instance.m_prefabs)
                 {
                     if (g == null) continue;
@@ -93,10 +93,10 @@ namespace Talretro.CreatureComforts
                         pieces.Add(g.name + (Core.NameHas(g.name, tokens) ? " [matches]" : ""));
                     Procreation pr = g.GetComponent<Procreation>();
                     if (pr != null)
-                        layers.Add(g.name + (Core.IsHen(pr) ? "(hen)" : (Core.IsLayer(pr) ? "(egg layer, egg " + Core.EggName(pr) + ")" : "")));
+                        breeders.Add(g.name + (Core.IsHen(pr) ? "(hen)" : (Core.IsLayer(pr) ? "(egg layer, egg " + Core.EggName(pr) + ")" : "")));
                 }
                 Plugin.Log.LogInfo("CreatureComforts: straw/hay/nest pieces: " + (pieces.Count == 0 ? "(none)" : string.Join(", ", pieces.ToArray())));
-                Plugin.Log.LogInfo("CreatureComforts: animals with Procreation: " + string.Join(", ", layers.ToArray()));
+                Plugin.Log.LogInfo("CreatureComforts: animals with Procreation: " + string.Join(", ", breeders.ToArray()));
                 // A missing drop prefab only logs a warning; nothing else changes.
                 foreach (string drop in new[] { Plugin.DefaultDrop.Value, Plugin.RareDrop.Value })
                     if (__instance.GetPrefab(drop) == null)
