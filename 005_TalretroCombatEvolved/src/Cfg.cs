@@ -72,30 +72,28 @@ namespace Talretro.CombatEvolved
             int order = 100;
             foreach (var cat in Cats)
             {
-                var catc = cat;
                 // The default is 1, the first swing. The range depends on the category. Spear,
                 // Sledge and Pickaxe have Hits = 1, so they allow only 0 or 1. DualAxes allows 0
                 // to 4.
-                s_hit[catc.Key] = Adm(c, "4 - Combo hit used", catc.Key, 1,
-                    catc.Label + ": which hit of the weapon's combo the sprint attack is (1 = first swing, " +
-                    "up to " + catc.Hits + "). 0 = no sprint attack with this weapon type. The following hits " +
+                s_hit[cat.Key] = Adm(c, "4 - Combo hit used", cat.Key, 1,
+                    cat.Label + ": which hit of the weapon's combo the sprint attack is (1 = first swing, " +
+                    "up to " + cat.Hits + "). 0 = no sprint attack with this weapon type. The following hits " +
                     "of the combo play as normal.",
-                    new AcceptableValueRange<int>(0, catc.Hits), order--);
+                    new AcceptableValueRange<int>(0, cat.Hits), order--);
             }
 
             // combo hit with a shield, only for weapon types that allow one
             order = 100;
             foreach (var cat in Cats)
             {
-                var catc = cat;
                 // Two-handed categories have no with-shield entry, and Hit(cat, true) gives 0 for
                 // them.
-                if (!catc.Shield) continue;
-                s_hitShield[catc.Key] = Adm(c, "5 - Combo hit used with a shield", catc.Key, 1,
-                    catc.Label + " with a shield in the other hand: which hit of the combo the sprint " +
-                    "attack is (1 to " + catc.Hits + "). 0 = no sprint attack with a shield for this weapon " +
+                if (!cat.Shield) continue;
+                s_hitShield[cat.Key] = Adm(c, "5 - Combo hit used with a shield", cat.Key, 1,
+                    cat.Label + " with a shield in the other hand: which hit of the combo the sprint " +
+                    "attack is (1 to " + cat.Hits + "). 0 = no sprint attack with a shield for this weapon " +
                     "type.",
-                    new AcceptableValueRange<int>(0, catc.Hits), order--);
+                    new AcceptableValueRange<int>(0, cat.Hits), order--);
             }
         }
 
