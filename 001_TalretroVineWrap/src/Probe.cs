@@ -219,9 +219,9 @@ namespace Talretro.VineWrap
             r.Gx = Mathf.RoundToInt(cellPos.x / 2f);
             r.Gy = Mathf.RoundToInt(cellPos.y / 2f);
             r.Gz = Mathf.RoundToInt(cellPos.z / 2f);
-            // Rnd is filled in randomMode or when Deterministic is off; otherwise every roll comes
-            // from the position hash, so the same spot yields the same rolls.
-            if (randomMode || !Cfg.Deterministic.Value)
+            // Rnd is filled only when neither randomMode nor Deterministic is set; otherwise every
+            // roll comes from the position hash, so the same spot yields the same rolls.
+            if (!randomMode && !Cfg.Deterministic.Value)
             {
                 r.Rnd = new float[12];
                 for (int i = 0; i < r.Rnd.Length; i++) r.Rnd[i] = UnityEngine.Random.value;

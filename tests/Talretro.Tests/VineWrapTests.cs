@@ -143,11 +143,15 @@ namespace Talretro.Tests
             Grow(v, Fwd);
             Assert.Equal(tries + 2, Stats.Tries);
 
-            // A try that goes ahead rolls the cell's looks afresh, not from the spot's hash.
+            // A try that goes ahead takes the cell's looks from the spot's hash, not the random source.
             Cfg.RandomBaseChance.Value = 1f; Cfg.Variety.Value = 100;
+            var w = Beam(45);
+            Assert.Equal(1, Grow(w, Fwd));
+            var first = Newest.transform.localScale;
+            UnityEngine.Object.DestroyImmediate(Newest.gameObject);
             UnityEngine.Random.ValueSource = () => 0f;
-            Assert.Equal(1, Grow(Beam(45), Fwd));
-            Assert.Equal(0.7f, Newest.transform.localScale.x, 3);
+            Assert.Equal(1, Grow(w, Fwd));
+            Assert.True(first == Newest.transform.localScale);
         }
 
         [Fact]
